@@ -597,6 +597,7 @@ namespace Dorleren.Cartography.DeviceInteraction
         public override void UpdateFilesOnDevice(UpdateComponents updateComponents, ProgressDelegate progressDelegate, LoggingDelegate logger)
         {
             m_IsUpdating = true;
+            m_StopMapUpdate = false;
 
             // Find out if we've got enough expected free plus that taken up by removed files to fit everything.
             List<UpdateInfo> filesToUpdate;
@@ -614,7 +615,8 @@ namespace Dorleren.Cartography.DeviceInteraction
                 logger("There is not enough free space: Expected Free - {0}\tTotal File Size - {1}", m_ExpectedFreeSpace, updateComponents.FilesToUpdate.Sum(x => x.Size));
 
                 // Not all of the files will fit so we have to determine what will go on and what will go where.
-                filesToUpdate = DetermineFileLocations(updateComponents.FilesToUpdate);
+                try { filesToUpdate = DetermineFileLocations(updateComponents.FilesToUpdate); }
+                catch { m_IsUpdating = false; throw; }
 
                 logger("There is now free space: Expected Free - {0}\tTotal File Size Internal - {1}\t\tExpected Free on SD - {2}\tTotal File Size SD - {3}", m_ExpectedFreeSpace, filesToUpdate.Where(x => !x.IsInstallToSd).Sum(x => x.Size), m_ExpectedFreeSpaceOnSd, filesToUpdate.Where(x => x.IsInstallToSd).Sum(x => x.Size));
             }
@@ -780,6 +782,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                                     Utilities.EqualsIgnoreCase(x.Name.Replace("PreProgrammed", String.Empty), info.Identifier));
                                 if (type == null)
                                 {
+                                    m_IsUpdating = false;
                                     throw new DataTypeNotFoundException("ERROR - Map Image Type not found");
                                 }
 
@@ -857,6 +860,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                                     Utilities.EqualsIgnoreCase(x.Name.Replace("PreProgrammed", String.Empty), info.Identifier));
                         if (type == null)
                         {
+                            m_IsUpdating = false;
                             throw new DataTypeNotFoundException("ERROR - Supported Data Type not found: " + info.Identifier );
                         }
 
@@ -938,7 +942,8 @@ namespace Dorleren.Cartography.DeviceInteraction
                         catch{}
 
                         // share delegate
-                        NativeMethods.CopyFile(info.FileLocation, location, MapCopyCallback); 
+                        try { NativeMethods.CopyFile(info.FileLocation, location, MapCopyCallback); }
+                        catch { m_IsUpdating = false; throw; }
                     }
                     // The running byte total moves forward only after a file finishes. The
                     // callback adds the bytes copied of the current file to it.

@@ -300,7 +300,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                 var codes = string.Empty;
                 // The unlock file shares the prom file's name, with .img replaced by .unl ignoring
                 // case.
-                var unlockFile = Utilities.Replace(file.Name, ".img", ".unl", StringComparison.CurrentCultureIgnoreCase);
+                var unlockFile = Utilities.Replace(file.FullName, ".img", ".unl", StringComparison.CurrentCultureIgnoreCase);
 
                 codes = ReadUnlockFile(unlockFile);
                 if (!string.IsNullOrEmpty(codes))

@@ -394,9 +394,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 			try
 			{
 				RmuLogger.Log(string.Format("Downloading EULA (Provider: {0}, Lang: {1})", provider, Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.Language));
-				// The dictionary is shared by both workers; a duplicate provider key throws
-				// ArgumentException, which is only logged.
-				RmuConfig.EulaTexts.Add(provider, ServiceInteraction.GetEula(provider, Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.Language));
+				// The dictionary is shared by both workers, so adding is locked; a duplicate provider
+				// key throws ArgumentException, which is only logged.
+				var eula = ServiceInteraction.GetEula(provider, Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.Language);
+				lock (RmuConfig.EulaTexts) RmuConfig.EulaTexts.Add(provider, eula);
 			}
 			catch (ArgumentException)
 			{
@@ -411,7 +412,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 
 				try
 				{
-					RmuConfig.EulaTexts.Add(provider, ServiceInteraction.GetEula(provider, "ENU"));
+					var eula = ServiceInteraction.GetEula(provider, "ENU");
+					lock (RmuConfig.EulaTexts) RmuConfig.EulaTexts.Add(provider, eula);
 				}
 				catch (ArgumentException)
 				{
@@ -450,9 +452,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 			}
 			else if (e.Exception is DownloadException)
 			{
-				// The inner exception is cast directly, so a DownloadException whose inner
-				// exception is not a WebException throws here.
-				var webEx = (WebException)e.Exception.InnerException;
+				var webEx = e.Exception.InnerException as WebException;
 				if (webEx != null && webEx.Response != null)
 				{
 					var code = (int)((HttpWebResponse)webEx.Response).StatusCode;

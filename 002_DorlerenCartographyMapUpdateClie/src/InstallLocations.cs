@@ -8,5 +8,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
         ComputerOnly = 0,
         ComputerAndUnit = 1,
         UnitOnly = 2,
+        Device = 3,
+        Computer = 4,
     }
 }

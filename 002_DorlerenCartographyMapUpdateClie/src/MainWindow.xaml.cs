@@ -68,8 +68,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
                 UpdateNavigation();
             }
         }
-        private BackgroundWorker m_FindDeviceWorker;
-        private BackgroundWorker m_FirmwareWorker;
+        private BackgroundWorker m_FindDeviceWorker = new BackgroundWorker();
+        private BackgroundWorker m_FirmwareWorker = new BackgroundWorker();
         private readonly object m_LockObj = new object();
 
         private DoubleAnimation m_ShowModalAnimation;
@@ -100,10 +100,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 
             m_DeviceTimer = new System.Timers.Timer(4000);
             // Polls every 4 s for a device while none is attached. It runs on a thread-pool
-            // thread, so the check is marshalled to the UI thread. It relies on both workers
-            // existing, and m_FirmwareWorker is only created in UpdateDeviceList, which may not
-            // have run by the first tick. The timer is turned off once Forward is pressed on the
-            // landing screen.
+            // thread, so the check is marshalled to the UI thread. Both workers start out idle
+            // until Window_Loaded and UpdateDeviceList replace them. The timer is turned off once
+            // Forward is pressed on the landing screen.
             m_DeviceTimer.Elapsed += (source, ex) =>
             {
                 Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
@@ -521,8 +520,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 
             UpdateDeviceList();
 
-            // The resume check runs after each device search, so a pending install is found once
-            // devices are known.
+            // The resume check runs after each device search on the landing screen, so a pending
+            // install is found once devices are known and a running one is not offered again.
+            if (x_LandingScreenGrid.Visibility != Visibility.Visible)
+                return;
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += delegate { ResumeInstall(); };
             worker.RunWorkerAsync();
@@ -674,6 +675,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
                 if (resume && unitid != 0)
                 {
                     RmuConfig.UpdateTargetId = unitid;
+                    RmuConfig.UpdateTargetStandaloneDesc = desc;
                     if (!RmuConfig.IsStandalone)
                     {
                         // First() throws if the unit is no longer attached. The disconnect wait
@@ -694,6 +696,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 
                     }));
                 }
+                else
+                    RmuConfig.UpdateInfo = null;
             }
         }
 
@@ -706,7 +710,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
         {
             // Forward is only enabled again where the firmware check gates it: on the landing
             // screen or on the firmware update screen.
-            if (x_LandingScreenGrid.Visibility == Visibility.Visible || CurrentContent.GetType() == typeof(FirmwareUpdateControl))
+            if (x_LandingScreenGrid.Visibility == Visibility.Visible || CurrentContent is FirmwareUpdateControl)
             {
                 x_ForwardButton.IsEnabled = true;
                 x_DeviceSearchText.Text = Properties.Resources.SearchForDevicesButton;

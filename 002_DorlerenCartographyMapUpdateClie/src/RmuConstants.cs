@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Dorleren.Cartography.MapUpdate.Client.Onetime.SupportClasses;
 using System.Runtime;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Properties;
 using Dorleren.Cartography.MapUpdate.Client.Core;

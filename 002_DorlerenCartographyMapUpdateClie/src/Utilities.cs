@@ -228,7 +228,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 			try {
 				using(var lifetimeKey = Registry.LocalMachine.OpenSubKey("Software\\Dorleren\\Lifetime")) {
 					if(lifetimeKey != null) {
-						var installLocation = lifetimeKey.GetValue("InstallLocation").ToString();
+						var installLocation = Convert.ToString(lifetimeKey.GetValue("InstallLocation"));
 						if(!String.IsNullOrEmpty(installLocation)) {
 							var lifetimeFilepath = Path.Combine(installLocation, "DorlerenLifetime.exe");
 							if(!File.Exists(lifetimeFilepath)) {
@@ -301,7 +301,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 			try {
 				using(var lifetimeKey = Registry.LocalMachine.OpenSubKey("Software\\Dorleren\\Lifetime")) {
 					if(lifetimeKey != null) {
-						var installLocation = lifetimeKey.GetValue("InstallLocation").ToString();
+						var installLocation = Convert.ToString(lifetimeKey.GetValue("InstallLocation"));
 						if(!String.IsNullOrEmpty(installLocation)) {
 							var lifetimeFilepath = Path.Combine(installLocation, "DorlerenLifetime.exe");
 							return File.Exists(lifetimeFilepath);
@@ -363,7 +363,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 			}
 			else {
 				devicesElement = lmuDoc.ElementAnyNS("Devices");
-				var deviceElements = devicesElement.ElementsAnyNS("Device");
+				var deviceElements = devicesElement.ElementsAnyNS("Device").ToList();
 				foreach(var deviceElement in deviceElements) {
 					deviceNumber++;
 					if(deviceElement.ElementAnyNS("UnitId").Value.Equals(RmuConfig.UpdateTargetId.ToString())) {
@@ -739,6 +739,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 							writer.WriteLine(string.Format("{0}{1}", "MinPcVersion=", RmuConfig.UpdateInfo.MinimumPcVersion));
 							writer.WriteLine(string.Format("{0}{1}", "CurrentPcClientUrl=", RmuConfig.UpdateInfo.CurrentPcClientUrl));
 							writer.WriteLine(string.Format("{0}{1}", "Standalone=", RmuConfig.IsStandalone));
+							writer.WriteLine(string.Format("{0}{1}", "UpdateArea=", RmuConfig.UpdateInfo.UpdateArea));
 
 							writer.Flush();
 						}
@@ -803,6 +804,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 				Year = int.Parse(GetValue(decryptedText, "Year=")),
 				MinimumPcVersion = GetValue(decryptedText, "MinPcVersion="),
 				CurrentPcClientUrl = GetValue(decryptedText, "CurrentPcClientUrl="),
+				UpdateArea = GetValue(decryptedText, "UpdateArea="),
 			};
 		}
 

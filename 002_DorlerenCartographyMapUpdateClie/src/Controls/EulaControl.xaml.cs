@@ -175,9 +175,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             {
                 // show 2 eula windows and set their content as per the dictionary
                 x_EulaReviewText.Text = Properties.Resources.MultiEulaReview;
-                // The dictionary indexer throws if either "Navteq" or "Dorleren" is missing, so
-                // both keys must be loaded before this flow reaches here.
-                x_NavteqEulaTextBox.Text = RmuConfig.EulaTexts["Navteq"];
+                // Startup requires "Dorleren"; a missing "Navteq" text hides its box.
+                if (RmuConfig.EulaTexts.ContainsKey("Navteq"))
+                    x_NavteqEulaTextBox.Text = RmuConfig.EulaTexts["Navteq"];
+                else
+                    x_NavteqEulaTextBox.Visibility = System.Windows.Visibility.Collapsed;
                 x_DorlerenEulaTextBox.Text = RmuConfig.EulaTexts["Dorleren"];
             }
         }

@@ -57,6 +57,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         public FirmwareUpdateControl()
         {
             InitializeComponent();
+            x_DeviceSearchText.Text = Properties.Resources.SearchForDevicesButton;
 
             m_FirmwareUpdateWorker = new BackgroundWorker();
             m_FirmwareUpdateWorker.DoWork += m_FirmwareUpdateWorker_DoWork;
@@ -218,7 +219,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             if (e.UserState != null)
             {
                 x_UpdateIcon.Source = new BitmapImage(new Uri("../Resources/copying.png", UriKind.Relative));
-                x_UpdateTextBlock.Text = Resources.CopyingFirmware;
+                x_UpdateTextBlock.Text = Properties.Resources.CopyingFirmware;
                 x_UpdateProgressBar.Value = 0;
             }
             // The bar only moves forward, and 0% is drawn as 1% so it visibly starts.
@@ -251,7 +252,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                         recentInstallUnits = "KB/s";
                     }
 
-                    x_UpdateTimeRemaining.Text = String.Format("{0} {1}", Resources.TimeRemaining, Utilities.TimeRemaining(timeRemaining));
+                    x_UpdateTimeRemaining.Text = String.Format("{0} {1}", Properties.Resources.TimeRemaining, Utilities.TimeRemaining(timeRemaining));
                     x_UpdateProgressBar.ToolTip = String.Format("{0}% - {1} {2}", e.ProgressPercentage, Math.Round(recentInstallRate, 1), recentInstallUnits);
                     x_UpdateTimeRemaining.ToolTip = String.Format("{0}% - {1} {2}", e.ProgressPercentage, Math.Round(recentInstallRate, 1), recentInstallUnits);
 
@@ -280,13 +281,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 // check for plenty of space (attached suffucient, got full before deletd map images)
 
                 if ((e.Error as FirmwareWontFitException).RequiredSpace <
-                    (RmuConfig.UpdateTarget as XmlDevice).MediaFileSize + RmuConfig.UpdateTarget.FreeSpace)
+                    (RmuConfig.UpdateTarget as XmlDevice).MediaFileSize * 1024 + RmuConfig.UpdateTarget.FreeSpace)
                     {
                         RmuLogger.Log(String.Format("Needed space:{0} Available:{1}", (e.Error as FirmwareWontFitException).RequiredSpace, RmuConfig.UpdateTarget.FreeSpace));
 
                         // Free space from device
                         m_DeviceSpaceDialog = new DeviceFreeSpaceDialog(RmuConfig.UpdateTarget as XmlDevice,
-                                                                                 Resources.
+                                                                                 Properties.Resources.
                                                                                      DeviceFreeSpaceCaptionFirmware);
                         
                     App.MainWindow.ShowModal(m_DeviceSpaceDialog);
@@ -295,7 +296,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                     {
                         App.MainWindow.ShowModal(
                             new GenericMessageDialog(
-                                Resources.FirmwareWontFit,
+                                Properties.Resources.FirmwareWontFit,
                                 MessageImage.Warning
                             )
                         );
@@ -326,13 +327,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                     if (mtpTarget.RestartDevice())
                     {
                         x_SelfInstallingPanel.Visibility = Visibility.Visible;
-                        x_FirmwareUpdateCompleteTextBlock.Text = Resources.FirmwareRestartMessage;
+                        x_FirmwareUpdateCompleteTextBlock.Text = Properties.Resources.FirmwareRestartMessage;
                     }
                 }
                 else
                 {
                     x_FirmwareUpdateCompleteTextBlock.Text =
-                        Resources.FinalizeFirmwareUpdate;
+                        Properties.Resources.FinalizeFirmwareUpdate;
                 }
 
                 x_UpdatingDevicePanel.Visibility = Visibility.Collapsed;
@@ -340,7 +341,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             }
             else
             {
-                x_UpdatingText.Text = Resources.FirmwareUpdateCompleted;
+                x_UpdatingText.Text = Properties.Resources.FirmwareUpdateCompleted;
                 x_UpdateProgressBar.Value = 100;
                 // On an abort the user has to reconnect the device, which
                 // DeviceManager_DevicesChanged detects, before moving on.
@@ -378,7 +379,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         {
             get
             {
-                return Resources.ForwardText;
+                return Properties.Resources.ForwardText;
             }
         }
 

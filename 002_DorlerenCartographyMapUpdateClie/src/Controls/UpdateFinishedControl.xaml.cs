@@ -25,8 +25,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 			}
 
 			this.x_LogoImage.Source = new BitmapImage(new Uri(image, UriKind.Relative));
-			// Hidden, not Collapsed, keeps the footer layout from shifting on this last screen.
-			App.MainWindow.x_AdvancedOptionsButton.Visibility = Visibility.Hidden;
 		}
 
 		#region IScreenControl implementation
@@ -61,6 +59,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)
 		{
+			// Hidden, not Collapsed, keeps the footer layout from shifting on this last screen.
+			App.MainWindow.x_AdvancedOptionsButton.Visibility = Visibility.Hidden;
 			if (RmuConfig.UpdateInfo.IsLifetime && Utilities.IsLifetimeNeeded())
 			{
 				// Runs off the UI thread, so LifetimeConfig may still be unset when NextClicked

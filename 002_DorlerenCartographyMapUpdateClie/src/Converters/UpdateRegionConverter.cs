@@ -23,14 +23,14 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Converters
 
             InstallConfigurationInfo installConfig = RmuConfig.UpdateTarget.GetInstallConfiguration(Utilities.GetUpdateComponents(region));
 
-            if (installConfig.InstallConfiguration == InstallConfiguration.RequiresFirmwareUpdate)
+            if (installConfig.InstallConfiguration == InstallConfiguration.InternalOnly)
             {
                 return Brushes.Black;
             }
 
             if (RmuConfig.IsSdInstallOk)
             {
-                if (installConfig.InstallConfiguration == InstallConfiguration.RequiresFileSystemConversion)
+                if (installConfig.InstallConfiguration == InstallConfiguration.InternalWithSd)
                 {
                     return Brushes.Black;
                 }

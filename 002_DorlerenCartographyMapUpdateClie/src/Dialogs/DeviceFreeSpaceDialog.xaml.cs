@@ -58,7 +58,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 
 			InitializeComponent();
 			x_BackupLocationTextBox.Text = RmuConstants.DefaultBackupPath;
-			x_Caption.Text = Resources.DeviceFreeSpaceCaption;
+			x_Caption.Text = message;
 
 		}
 
@@ -78,12 +78,18 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 		}
 
 		/// <summary>
-		/// Removal always follows backup, even when backup ended with an error in e.Error.
+		/// Removal follows a backup that succeeded; a failed backup gives the dialog back to the user.
 		/// </summary>
 		private void m_BackupFilesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Error != null) {
+				RmuLogger.Log(e.Error);
+				IsEnabled = true;
+				x_WorkingGrid.Visibility = Visibility.Collapsed;
+				return;
+			}
 
 			m_RemoveFilesWorker.RunWorkerAsync();
-			x_StatusText.Text = Resources.RemovingFiles;
+			x_StatusText.Text = Properties.Resources.RemovingFiles;
 			x_WorkingProgressBar.Value = 0;
 
 		}
@@ -154,11 +160,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 
 			// IsChecked is null only for a three-state box, so .Value holds here.
 			if (x_BackupCheckBox.IsChecked.Value) {
-				x_StatusText.Text = Resources.BackingUpFiles;
+				x_StatusText.Text = Properties.Resources.BackingUpFiles;
 				m_BackupLocation = x_BackupLocationTextBox.Text;
 				m_BackupFilesWorker.RunWorkerAsync();
 			} else {
-				x_StatusText.Text = Resources.RemovingFiles;
+				x_StatusText.Text = Properties.Resources.RemovingFiles;
 				m_RemoveFilesWorker.RunWorkerAsync();
 			}
 

@@ -11,7 +11,6 @@ using System.IO;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Logging;
 using Dorleren.Cartography.MapUpdate.Client.Core.ServiceWrappers;
 using System.Diagnostics;
-using Dorleren.Cartography.MapUpdate.Client.Onetime.Framework;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Properties;
 using Dorleren.Cartography.MapUpdate.Client.Core;
 
@@ -66,7 +65,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
 		private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e) {
 
 
-            double progress = RmuConstants.Downloader.Progress;
+            double progress = e.ProgressPercentage;
 			Console.WriteLine(progress);
 			x_ProgressBar.Value = progress;
 			x_ProgressBar.ToolTip = string.Format("{0}%", Math.Round(progress, 1));
@@ -94,14 +93,16 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
             using (var downloader = new MultiThreadedDownloader())
             {
                 bool isDownloadFinished = false;
+                Exception error = null;
                 downloader.DownloadFinished += (dlSender, args) =>
                 {
                     if (args.Error != null)
                     {
                         RmuLogger.Log(args.Error);
-                        throw args.Error;
+                        error = args.Error;
                     }
-                    RmuLogger.Log("New client download completed");
+                    else
+                        RmuLogger.Log("New client download completed");
                     isDownloadFinished = true;
                 };
                 downloader.AddDownload(downloadURL, m_LocalFile, 6, false, true);
@@ -112,6 +113,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                     bg.ReportProgress(Convert.ToInt32(downloader.Progress));
                     System.Threading.Thread.Sleep(500);
                 }
+
+                if (error != null)
+                    throw error;
 
             }
 

@@ -11,7 +11,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using Ionic.Zip;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Properties;
-using Dorleren.Cartography.MapUpdate.Client.Onetime.SupportClasses;
 using Dorleren.Cartography.MapUpdate.Client.Core.DataClasses;
 
 namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
@@ -139,10 +138,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                     RmuLogger.Log(a.Error);
                 }
 
-                RmuConfig.LifetimeConfig.Save(RmuConfig.LmuFilePath);
+                if (RmuConfig.LifetimeConfig != null)
+                {
+                    RmuConfig.LifetimeConfig.Save(RmuConfig.LmuFilePath);
+                }
 
                 x_InstallPanel.Visibility = Visibility.Hidden;
-                x_WebText.Text = Onetime.Properties.Resources.InstallLifetimeCompleted;
+                x_WebText.Text = a.Error != null ? Onetime.Properties.Resources.UnexpectedError : Onetime.Properties.Resources.InstallLifetimeCompleted;
                 x_FinishButton.Visibility = Visibility.Visible;
             };
 

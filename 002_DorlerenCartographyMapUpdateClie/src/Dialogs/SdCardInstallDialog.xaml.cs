@@ -10,7 +10,6 @@ using Dorleren.Cartography.DeviceInteraction;
 using Dorleren.Cartography.DeviceInteraction.Classes;
 using Dorleren.Cartography.MapUpdate.Client.Core.ServiceWrappers;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Logging;
-using Dorleren.Cartography.MapUpdate.Client.Onetime.Framework;
 using Dorleren.Cartography.MapUpdate.Client.Onetime.Properties;
 
 namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
@@ -99,19 +98,19 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 
 			switch (info.InstallConfiguration) {
 					
-				case InstallConfiguration.InternalFirst: {
+				case InstallConfiguration.InternalWithSd: {
 						ui_SdExplainedPanel.Visibility = Visibility.Visible;
 						ui_SdText.Text = Properties.Resources.FilesOnSd;
 						ui_SdExplainedText.Text = Properties.Resources.FilesOnSdExplained;
 						break;
 					}
-				case InstallConfiguration.SdCard: {
+				case InstallConfiguration.NeedsLargerSd: {
 						ui_SdIntroPanel.Visibility = Visibility.Visible;
 						ui_SdCardInfoText.Text = Properties.Resources.InsertSdCardWithMoreSpace;
 						ui_SdSpaceRequiredText.Text = String.Format(Properties.Resources.SdRequiredSpace, Math.Round(info.SizeRequiredOnSd / 1024 / 1024.0,1));
 						break;
 					}
-				case InstallConfiguration.SdCardWithBackup: {
+				case InstallConfiguration.NeedsSd: {
 						ui_SdIntroPanel.Visibility = Visibility.Visible;
 						ui_SdCardInfoText.Text = Properties.Resources.InsertSdCard;
 						ui_SdSpaceRequiredText.Text = String.Format(Properties.Resources.SdRequiredSpace, Math.Round(info.SizeRequiredOnSd / 1024 / 1024.0,1));

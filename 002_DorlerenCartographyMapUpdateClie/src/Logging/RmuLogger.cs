@@ -109,7 +109,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Logging
                     // The exception is written as three separately timestamped lines: the message,
                     // the throwing method, then the stack trace.
                     sw.WriteLine(FormatMessage(ex.Message.ToString()));
-                    sw.WriteLine(FormatMessage("At " + ex.TargetSite.ToString()));
+                    sw.WriteLine(FormatMessage("At " + ex.TargetSite));
                     sw.WriteLine(FormatMessage(ex.StackTrace));
                 }
 
