@@ -58,7 +58,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
         public static string GetBundleInstallPathFromRegistry(string bundle)
         {
             using (var software = Registry.LocalMachine.OpenSubKey("SOFTWARE", true))
-            using (var key = software.OpenSubKey(Path.Combine(ProductsRegPath, bundle)))
+            using (var key = software.OpenSubKey(ProductsRegPath + @"\" + bundle))
             {
                 return key == null ? null : key.GetValue("InstallDir") as string;
             }
@@ -71,7 +71,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
         public static IEnumerable<string> GetUnlockCodesFromRegistry()
         {
             var codes = new List<string>();
-            using (var products = Registry.LocalMachine.OpenSubKey(Path.Combine("SOFTWARE", ProductsRegPath)))
+            using (var products = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + ProductsRegPath))
             {
                 if (products != null)
                 {

@@ -79,7 +79,7 @@ namespace UpdateServer
                     Send(response, "Update server stand-in");
                 }
             }
-            catch (FileNotFoundException ex)
+            catch (IOException ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
             {
                 Send(response, ex.Message, 404);
             }
