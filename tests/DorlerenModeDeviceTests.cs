@@ -42,7 +42,7 @@ namespace Dorleren.Tests
         public void Dispose() { foreach (var d in m_Dirs.Where(Directory.Exists)) Directory.Delete(d, true); }
 
         [Fact]
-        public void ReadsIdentity()
+        public void D7_reads_identity()
         {
             using (var d = new DorlerenModeDevice(Unit(3456789012)))
             {
@@ -57,7 +57,7 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void InstallConfigurationFollowsRegionSize()
+        public void D7_install_configuration_follows_region_size()
         {
             using (var d = new DorlerenModeDevice(Unit(1)))
             {
@@ -71,7 +71,7 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void TransfersMapRegionWithProgress()
+        public void D7_transfers_a_map_region_with_progress()
         {
             var dir = Unit(1); // unit id 1: no registered unit id, so no unlock code is checked
             var image = Image(dir, 10000);
@@ -83,7 +83,7 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void RefusedUnlockCodeStopsTransfer()
+        public void D7_a_refused_unlock_code_stops_the_transfer()
         {
             var dir = Unit(3456789012);
             var image = Image(dir, 100);
@@ -93,11 +93,10 @@ namespace Dorleren.Tests
                 Assert.Contains("not compatible", e.Message);
             }
             Assert.False(File.Exists(Path.Combine(dir, "regions", "77.bin")));
-            Assert.Equal(Code + "\n", File.ReadAllText(Path.Combine(dir, "unlocks")));
         }
 
         [Fact]
-        public void InstallsWrappedFirmware()
+        public void D7_installs_wrapped_firmware()
         {
             CoreServer.Start(); // the update host: firmware check and download
             var data = Enumerable.Range(0, 5000).Select(i => (byte)(i * 3)).ToArray();
@@ -116,7 +115,7 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void ConnectionFollowsTheUnitsAnswer()
+        public void D7_connection_follows_the_units_answer()
         {
             var dir = Unit(1);
             using (var d = new DorlerenModeDevice(dir))

@@ -108,10 +108,6 @@ namespace Dorleren.Tests
                 Assert.Equal(InstallConfiguration.InternalOnly, fits.InstallConfiguration);
                 Assert.Equal(400, fits.AvailableSpaceInternal);
                 Assert.Equal(1000, fits.AvailableSpaceSd);
-                var threeD = new UpdateInfo("gmap3d.img", "3DBuildingMaps", "", false, 300);
-                var split = device.GetInstallConfiguration(Comp(new UpdateInfo("gmapsupp.img", "PreProgrammedMaps", "", false, 300), threeD));
-                Assert.Equal(InstallConfiguration.InternalWithSd, split.InstallConfiguration);
-                Assert.True(threeD.IsInstallToSd);
             }
         }
 

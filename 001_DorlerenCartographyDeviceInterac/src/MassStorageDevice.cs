@@ -260,7 +260,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                         // The first File entry whose direction is not InputToUnit is taken as the
                         // location to read assets from.
                         XElement file = files.FirstOrDefault(x => !x.Element(xNs + "TransferDirection").Value.Equals("InputToUnit"));
-                        string assetDirectory = Path.Combine(Drive, file.Element(xNs + "Location").Element(xNs + "Path").Value);
+                        string assetDirectory = Path.Combine(Drive, file.Element(xNs + "Location").Element(xNs + "Path").Value.TrimStart('/', '\\'));
 
                         // Get all of the file paths for assets that fit this
                         // data type.

@@ -1,20 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Xml.Linq;
+using Dorleren.Cartography.DeviceInteraction.Classes;
+using PortableDeviceApiLib;
+using PortableDeviceTypesLib;
+using ComStream = System.Runtime.InteropServices.ComTypes.IStream;
+
 namespace Dorleren.Cartography.DeviceInteraction
 {
-    using System;
-    using System.Collections.Generic;
-    using System.IO;
-    using System.Linq;
-    using System.Runtime.InteropServices;
-    using System.Security.Cryptography;
-    using System.Text;
-    using System.Text.RegularExpressions;
-    using System.Threading;
-    using System.Xml.Linq;
-    using Dorleren.Cartography.DeviceInteraction.Classes;
-    using PortableDeviceApiLib;
-    using PortableDeviceTypesLib;
-    using ComStream = System.Runtime.InteropServices.ComTypes.IStream;
-
     /// <summary>
     /// A unit reached over MTP (Windows Portable Devices), opened by its WPD device id. Its storages are given
     /// made-up roots under the temporary folder, so that the file lists of the base classes hold FileInfo objects;
@@ -32,7 +32,6 @@ namespace Dorleren.Cartography.DeviceInteraction
         private static readonly Guid FunctionalCategoryStorage = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
         private static readonly Guid FormatPropertiesOnly = new Guid("30010000-AE6C-4804-98BA-C57B46965FE7");
 
-        private readonly string m_DeviceId;
         private readonly PortableDeviceClass m_Device = new PortableDeviceClass();
         private IPortableDeviceContent m_Content;
         private IPortableDeviceProperties m_Properties;
@@ -147,7 +146,6 @@ namespace Dorleren.Cartography.DeviceInteraction
         /// <param name="deviceId">The WPD (PnP) device id.</param>
         public MtpDevice(string deviceId)
         {
-            m_DeviceId = deviceId;
             Call(() =>
             {
                 m_Device.Open(deviceId, (IPortableDeviceValues)new PortableDeviceValuesClass());
@@ -276,18 +274,18 @@ namespace Dorleren.Cartography.DeviceInteraction
         }
 
         /// <summary>
-        /// Reads an unlock file, given by path or, as XmlDevice does, by bare name.
+        /// Reads an unlock file on the unit; null if there is none.
         /// </summary>
         public override string ReadUnlockFile(string unlockFile)
         {
-            var file = Find(unlockFile) ?? m_Objects.Values.FirstOrDefault(x => !x.IsFolder && Name(x.Key).Equals(unlockFile, IgnoreCase));
+            var file = Find(unlockFile);
             return file == null ? null : Encoding.UTF8.GetString(Read(file.Id));
         }
 
         /// <summary>
         /// Lists the media files (mp3, jpg) of the internal storage.
         /// </summary>
-        public void RefreshMediaFileList()
+        private void RefreshMediaFileList()
         {
             m_MediaFiles = m_Objects.Values.Where(x => !x.IsFolder && !OnSd(x) && Regex.IsMatch(x.Key, @"\.(mp3|jpg)$", RegexOptions.IgnoreCase)).ToList();
         }
@@ -842,7 +840,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                 var supplementalMaps = SupportedDataTypes.FirstOrDefault(x => x.Name.Equals("SupplementalMaps1"));
                 if (type.SupportsDtlxExtension)
                 {
-                    location = Path.Combine(m_SdDrive, type.SdFilePath.TrimStart('/', '\\'), Name(Key(mapFileToReplace)).ToUpper());
+                    location = Path.Combine(m_SdDrive, type.SdFilePath, Name(Key(mapFileToReplace)).ToUpper());
                 }
                 else if (nMaps != null)
                 {
@@ -875,7 +873,7 @@ namespace Dorleren.Cartography.DeviceInteraction
             var dataType = TypeOf(info);
             if (info.IsInstallToSd)
             {
-                location = Path.Combine(m_SdDrive, dataType.SdFilePath.TrimStart('/', '\\'), info.File.Name.ToUpper());
+                location = Path.Combine(m_SdDrive, dataType.SdFilePath, info.File.Name.ToUpper());
                 WriteGsdMarker();
             }
             else

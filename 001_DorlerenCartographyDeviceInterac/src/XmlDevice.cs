@@ -144,7 +144,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                 if (loc.XPathSelectElement("./*[local-name()='Extensions']/*[local-name()='DataTypeLocationExtension']/*[local-name()='ExternalPath']") != null)
                 {
                     dataType.SupportsDtlxExtension = true;
-                    dataType.SdFilePath = loc.XPathSelectElement("./*[local-name()='Extensions']/*[local-name()='DataTypeLocationExtension']/*[local-name()='ExternalPath']").Value;
+                    dataType.SdFilePath = loc.XPathSelectElement("./*[local-name()='Extensions']/*[local-name()='DataTypeLocationExtension']/*[local-name()='ExternalPath']").Value.TrimStart('/', '\\');
                 }
                 if (loc.ElementAnyNS("BaseName") != null)
                 {

@@ -124,15 +124,6 @@ static void unlocks(void)
     put2(12, 112);
 }
 
-static void store_unlock(const char *code)
-{
-    char s[256];
-    FILE *f = open_in("unlocks", "r");
-    while (line(f, s, sizeof s) >= 0) if (!strcmp(s, code)) { fclose(f); return; }
-    if (f) fclose(f);
-    if ((f = open_in("unlocks", "a"))) { fprintf(f, "%s\n", code); fclose(f); }
-}
-
 static void command(int cmd)
 {
     if (cmd == 14) /* unit id, 4 bytes LSB first */
@@ -220,7 +211,6 @@ unsigned char USB_send_data(const unsigned char *p, unsigned long long size)
     case 254: product(); break;
     case 10: if (n >= 2) command(d[0] | d[1] << 8); break;
     case 108: put2(109, 0); break; /* unlock codes are licence checks: the stand-in refuses every one */
-    case 560: if (n > 0 && memchr(d, 0, n)) store_unlock((const char *)d); break;
     case 980: if (n >= 1) region_size(d[0]); break;
     case 75: if (n >= 2) erase(d[0] | d[1] << 8); break;
     case 36: chunk(d, n); break;

@@ -19,7 +19,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Classes
 	public static class DeviceManager
 	{
 		/// <summary>
-		/// Device interface class of the Dorleren-mode USB driver.
+		/// Device interface class of the Dorleren-mode USB driver. The real value is not known from the files;
+		/// this one is a placeholder.
 		/// </summary>
 		private static readonly Guid DorlerenUsbInterface = new Guid("2abea866-1b80-4f3d-a12e-e31d5f27949d");
 

@@ -68,6 +68,14 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                     Utilities.WaitIfDeviceNotConnected();
                     a.Result = Utilities.MakeVersionRequest(RmuConfig.UpdateTarget.MapPartNumbers, RmuConfig.UpdateTargetId);
                 }
+
+                // The licence of the update's EULA code is shown by the next screen, which skips itself without it.
+                var version = (MapUpdateVersionResponse)a.Result;
+                if (!IsRefused(version.ActionCode) && !String.IsNullOrEmpty(version.EulaCode) && !RmuConfig.EulaTexts.ContainsKey(version.EulaCode))
+                {
+                    try { App.eulaWorker_DoWork(s, new DoWorkEventArgs(version.EulaCode)); }
+                    catch (Exception) { }
+                }
             };
             worker.RunWorkerCompleted += worker_RunWorkerCompleted;
             worker.RunWorkerAsync();
