@@ -62,7 +62,7 @@ namespace Dorleren.Tests
         }
 
         /// <summary>Starts the downloader and waits for its DownloadFinished.</summary>
-        public static AsyncCompletedEventArgs Run(MultiThreadedDownloader downloader, Action afterBegin = null)
+        public static AsyncCompletedEventArgs Run(MultiThreadedDownloader downloader)
         {
             AsyncCompletedEventArgs result = null;
             using (var finished = new ManualResetEvent(false))
@@ -70,7 +70,6 @@ namespace Dorleren.Tests
                 EventHandler<AsyncCompletedEventArgs> handler = (s, e) => { result = e; finished.Set(); };
                 downloader.DownloadFinished += handler;
                 downloader.BeginDownload();
-                afterBegin?.Invoke();
                 finished.WaitOne(60000);
                 downloader.DownloadFinished -= handler;
             }

@@ -22,13 +22,14 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void Licence_texts_fall_back_to_ENU()
+        public void Licence_texts_in_the_language_or_ENU()
         {
             CoreServer.Data(@"eula/Dorleren/ENU.txt", "Licence");
             CoreServer.Data(@"eula/Dorleren/DEU.txt", "Lizenz");
             Assert.Equal("Lizenz", ServiceInteraction.GetEula("Dorleren", "DEU"));
-            Assert.Equal("Licence", ServiceInteraction.GetEula("Dorleren", "FRA"));
-            Assert.Throws<WebException>(() => ServiceInteraction.GetEula("Navteq", "ENU"));
+            // A language without a text fails, which makes the client ask for ENU.
+            Assert.Throws<WebException>(() => ServiceInteraction.GetEula("Dorleren", "FRA"));
+            Assert.Equal("Licence", ServiceInteraction.GetEula("Dorleren", "ENU"));
         }
 
         [Fact]
@@ -102,8 +103,11 @@ namespace Dorleren.Tests
             File.WriteAllBytes(local + ".part0", bytes.Take(1000).ToArray());
             var downloader = new MultiThreadedDownloader();
             downloader.AddDownload(CoreServer.Url + "/files/big.bin", local, 3, true, true);
-            Assert.True(CoreServer.Run(downloader, downloader.PauseDownload).Cancelled);
+            // Paused before its run starts, as while the map builder reads the manifest.
+            downloader.PauseDownload();
+            Assert.True(CoreServer.Run(downloader).Cancelled);
             Assert.False(File.Exists(local));
+            Assert.Equal(100.0 * 1000 / bytes.Length, downloader.Progress, 6);
             var resumed = CoreServer.Run(downloader);
             Assert.Null(resumed.Error);
             Assert.False(resumed.Cancelled);

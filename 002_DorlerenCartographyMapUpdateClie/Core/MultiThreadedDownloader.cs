@@ -81,13 +81,12 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             {
                 m_Thread.Join();
             }
-            m_IsPaused = false;
             m_Thread = new Thread(Run) { IsBackground = true };
             m_Thread.Start();
         }
 
         /// <summary>
-        /// Pauses the downloads; their part files are kept.
+        /// Pauses the running downloads, or else the next run, which then ends at once; part files are kept.
         /// </summary>
         public void PauseDownload()
         {
@@ -109,6 +108,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             return new FileInfo(tempFilePath).Length * 8 / 1024.0 / Math.Max(watch.Elapsed.TotalSeconds, 0.001);
         }
 
+        /// <summary>
+        /// Pauses the downloads and waits for the downloader's thread.
+        /// </summary>
         public void Dispose()
         {
             PauseDownload();
@@ -129,8 +131,14 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             Exception error = null;
             try
             {
-                Download download;
-                while (!m_IsPaused && (download = NextDownload()) != null)
+                List<Download> queue;
+                lock (m_Downloads)
+                {
+                    queue = m_Downloads.Where(x => !x.IsDone).ToList();
+                }
+                // All sizes first, so that Progress covers the whole queue.
+                queue.ForEach(Measure);
+                foreach (var download in queue.Where(x => !x.IsDone && !m_IsPaused))
                 {
                     Fetch(download);
                 }
@@ -149,22 +157,17 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
                 m_Downloads.RemoveAll(x => !x.IsDone && error != null);
             }
 
+            // The pause ends with the run; the next BeginDownload resumes.
+            var cancelled = error == null && m_IsPaused;
+            m_IsPaused = false;
             var handler = DownloadFinished;
             if (handler != null)
             {
-                handler(this, new AsyncCompletedEventArgs(error, error == null && m_IsPaused, null));
+                handler(this, new AsyncCompletedEventArgs(error, cancelled, null));
             }
         }
 
-        private Download NextDownload()
-        {
-            lock (m_Downloads)
-            {
-                return m_Downloads.FirstOrDefault(x => !x.IsDone);
-            }
-        }
-
-        private void Fetch(Download download)
+        private static void Measure(Download download)
         {
             if (File.Exists(download.LocalFile) && !download.Overwrite)
             {
@@ -179,10 +182,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             {
                 download.Size = response.ContentLength;
             }
+            download.Done = PartFiles(download.LocalFile).Sum(x => new FileInfo(x).Length);
+        }
 
+        private void Fetch(Download download)
+        {
             int count = (int)Math.Max(1, Math.Min(download.Threads, download.Size));
             var parts = Enumerable.Range(0, count).Select(i => download.LocalFile + ".part" + i).ToArray();
-            download.Done = parts.Where(File.Exists).Sum(x => new FileInfo(x).Length);
             Exception error = null;
             var threads = Enumerable.Range(0, count).Select(i => new Thread(() =>
             {

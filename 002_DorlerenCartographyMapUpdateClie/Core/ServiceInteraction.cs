@@ -69,26 +69,41 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             RmuServiceClient.Call<string>("ProcessLogFile", new ProcessLogFileRequest { UnitId = unitId, IsErrorLog = isErrorLog, LogFile = logFile });
         }
 
+        /// <summary>
+        /// Gets the map updates bought for a unit.
+        /// </summary>
         public static AvailableMapUpdatesResponse GetAvailableMapUpdates(AvailableMapUpdatesRequest request)
         {
             return RmuServiceClient.Call<AvailableMapUpdatesResponse>("GetAvailableMapUpdates", request);
         }
 
+        /// <summary>
+        /// Looks a unit up by its serial number.
+        /// </summary>
         public static GetDeviceDetailsResponse GetDeviceDetails(GetDeviceDetailsRequest request)
         {
             return RmuServiceClient.Call<GetDeviceDetailsResponse>("GetDeviceDetails", request);
         }
 
+        /// <summary>
+        /// Asks whether a newer lifetime updater exists.
+        /// </summary>
         public static GetApplicationUpdateResponse CheckForApplicationUpdate(GetApplicationUpdateRequest request)
         {
             return RmuServiceClient.Call<GetApplicationUpdateResponse>("CheckForApplicationUpdate", request);
         }
 
+        /// <summary>
+        /// Gets the lifetime subscriptions of a unit.
+        /// </summary>
         public static LmuGetSubscriptionsResponse GetLmuSubscriptions(LmuGetSubscriptionsRequest request)
         {
             return RmuServiceClient.Call<LmuGetSubscriptionsResponse>("GetLmuSubscriptions", request);
         }
 
+        /// <summary>
+        /// Gets the name and version of a map.
+        /// </summary>
         public static GetMapInfoResponse GetMapInfo(GetMapInfoRequest request)
         {
             return RmuServiceClient.Call<GetMapInfoResponse>("GetMapInfo", request);
@@ -105,11 +120,17 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             return RmuServiceClient.Call<MapUpdateActivatorResponse>("Activate", new ActivateRequest { Request = request, SupportedDataTypeNames = supportedDataTypeNames });
         }
 
+        /// <summary>
+        /// Checks a product key and gets the update it is for.
+        /// </summary>
         public static MapUpdateVersionResponse MakeVersionRequest(MapUpdateVersionRequest request)
         {
             return RmuServiceClient.Call<MapUpdateVersionResponse>("GetVersion", request);
         }
 
+        /// <summary>
+        /// Validates a product key for a unit.
+        /// </summary>
         public static ValidateRegistrationCodeResponse ValidateRegistrationCode(uint unitId, string productKey, string language)
         {
             return RmuServiceClient.Call<ValidateRegistrationCodeResponse>("ValidateRegistrationCode", new ValidateRegistrationCodeRequest { UnitId = unitId, ProductKey = productKey, Language = language });

@@ -44,6 +44,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             }
         }
 
+        /// <summary>
+        /// Gets the OS version and whether it is 64-bit.
+        /// </summary>
         public static string GetOSVersion()
         {
             return Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64-bit)" : " (32-bit)");
@@ -115,6 +118,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             return codes;
         }
 
+        /// <summary>
+        /// Gets the computer's first IPv4 address.
+        /// </summary>
         public static string GetLocalIPAddress()
         {
             var address = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork);

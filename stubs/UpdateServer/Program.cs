@@ -4,9 +4,10 @@
 // Licence operations (product keys, activation, lifetime subscriptions) always refuse.
 // Start: UpdateServer.exe <port> <dataFolder> <uploadsFolder>; it answers requests from this machine only.
 // Data folder: units.xml <Units><Unit SerialNumber UnitId Description/></Units>; mapinfo.xml <Maps><Map
-// PartNumber RegionName Year Version/></Maps>; eula/<Provider>/<LANG>.txt (ENU fallback); clients/<Branding>/<version>.exe;
+// PartNumber RegionName Year Version/></Maps>; eula/<Provider>/<LANG>.txt; clients/<Branding>/<version>.exe;
 // lifetime/<version>.zip; firmware/<PartNumber>/<major>.<minor>.<ext> and license.txt; maps/<region>/ the parts of
-// a region's image (manifest: GET <service>/manifest/<region>); any file is also served by GET <service>/<path>.
+// a region's image (manifest: GET <service>/manifest/<region>); any file is also served by GET <service>/<path>;
+// GET <service>/bandwidth sends a sample for the speed measure.
 namespace UpdateServer
 {
     using System;
@@ -100,10 +101,8 @@ namespace UpdateServer
             switch (name)
             {
                 case "GetEula":
-                    var folder = Path.Combine(s_Data, "eula", value("Provider"));
-                    var text = new[] { value("Language"), "ENU" }.Select(x => Path.Combine(folder, x + ".txt")).FirstOrDefault(File.Exists);
-                    if (text == null) throw new FileNotFoundException("No licence for " + value("Provider"));
-                    return new XElement("string", File.ReadAllText(text));
+                    // A missing language fails; the client then asks for ENU itself.
+                    return new XElement("string", File.ReadAllText(Path.Combine(s_Data, "eula", value("Provider"), value("Language") + ".txt")));
                 case "GetNewClientUrl":
                     return new XElement("string", Newer(Path.Combine("clients", value("Branding")), value("ClientVersion"), baseUrl));
                 case "CheckForApplicationUpdate":

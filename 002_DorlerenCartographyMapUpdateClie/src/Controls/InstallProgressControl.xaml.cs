@@ -224,7 +224,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         {
             StartStep(Properties.Resources.DownloadingMap);
             m_IsDownloading = true;
-            for (int attempt = 1; ; attempt++)
+            int attempt = 1;
+            while (true)
             {
                 while (m_IsPaused)
                 {
@@ -238,6 +239,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 }
                 catch (DownloadException ex) when (attempt < RmuConstants.MaxDownloadRetries)
                 {
+                    // A pause is no failed attempt.
+                    attempt++;
                     RmuLogger.Log(ex);
                 }
             }
