@@ -452,7 +452,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 			}
 			else if (e.Exception is DownloadException)
 			{
-				var webEx = e.Exception.InnerException as WebException;
+				// The inner exception is cast directly, so a DownloadException whose inner
+				// exception is not a WebException throws here.
+				var webEx = (WebException)e.Exception.InnerException;
 				if (webEx != null && webEx.Response != null)
 				{
 					var code = (int)((HttpWebResponse)webEx.Response).StatusCode;

@@ -77,7 +77,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Classes
 
 				try
 				{
-					// A count of 0 asks for the number of units; the interop's ref string then receives the first unit's id.
+					// A count of 0 asks for the number of units; the interop's ref string holds one id, so one is asked for.
 					var manager = new PortableDeviceManagerClass();
 					manager.RefreshDeviceList();
 					uint count = 0;
@@ -85,6 +85,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Classes
 					manager.GetDevices(ref deviceId, ref count);
 					if (count > 0)
 					{
+						count = 1;
 						manager.GetDevices(ref deviceId, ref count);
 						AddDevice(deviceId, found, byPath, () => new MtpDevice(deviceId));
 					}

@@ -9,8 +9,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
     public partial class CommunicatingControl : UserControl
     {
         /// <summary>
-        /// The progress bar runs indeterminate while the server is asked; a caller that knows the
-        /// progress can set a value instead.
+        /// The progress bar carries no value or range here; whatever drives it must set them.
         /// </summary>
         public CommunicatingControl()
         {

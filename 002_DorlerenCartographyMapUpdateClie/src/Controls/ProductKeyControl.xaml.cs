@@ -151,14 +151,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 
         void x_ProductKeyTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Spaces are dropped and letters upper-cased, as in the serial number box.
-            var key = x_ProductKeyTextBox.Text.Replace(" ", string.Empty).ToUpperInvariant();
-            if (key != x_ProductKeyTextBox.Text)
-            {
-                x_ProductKeyTextBox.Text = key;
-                x_ProductKeyTextBox.CaretIndex = key.Length;
-            }
-
             if (NavigationStateChanged != null)
                 NavigationStateChanged();
         }
