@@ -85,7 +85,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                     if (RmuConfig.IsSdInstallOk && info.InstallConfiguration == InstallConfiguration.InternalWithSd)
                         done(true);
                     else
+                    {
+                        // Only the dialog's own acceptance counts, not one given for another region.
+                        RmuConfig.IsSdInstallOk = false;
                         ShowDialog(new SdCardInstallDialog(region), () => done(RmuConfig.IsSdInstallOk));
+                    }
                     break;
                 default:
                     done(false);
