@@ -250,12 +250,12 @@ namespace Dorleren.Tests
             return path;
         }
 
-        /// <summary>Sizes the volume so that kb kilobytes are free.</summary>
-        public void SetFree(long kb)
+        /// <summary>Sizes the volume (or, for the WPD stand-in, the storage folder) so that kb kilobytes are free.</summary>
+        public void SetFree(long kb, string storage = "")
         {
-            File.Delete(Root + ".capacity");
-            long used = new DirectoryInfo(Root).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
-            File.WriteAllText(Root + ".capacity", (used + kb * 1024).ToString());
+            File.Delete(Root + storage + ".capacity");
+            long used = Directory.CreateDirectory(Full(storage)).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+            File.WriteAllText(Root + storage + ".capacity", (used + kb * 1024).ToString());
         }
 
         public MassStorageDevice Open()

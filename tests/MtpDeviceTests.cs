@@ -32,13 +32,6 @@ namespace Dorleren.Tests
             return unit;
         }
 
-        /// <summary>Gives the storage kb kilobytes of free space.</summary>
-        private static void SetFree(DeviceUnit unit, string storage, long kb)
-        {
-            long used = Directory.CreateDirectory(unit.Full(storage)).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
-            File.WriteAllText(unit.Full(storage + ".capacity"), (used + kb * 1024).ToString());
-        }
-
         private static MtpDevice Open(DeviceUnit unit)
         {
             var device = new MtpDevice(unit.Root);
@@ -100,8 +93,8 @@ namespace Dorleren.Tests
             using (var unit = Unit(sd: true))
             {
                 unit.Put(Internal + @"\Dorleren\gmapsupp.img", 100);
-                SetFree(unit, Internal, 300);
-                SetFree(unit, Sd, 1000);
+                unit.SetFree(300, Internal);
+                unit.SetFree(1000, Sd);
                 var device = Open(unit);
                 // 300 KB free plus the 100 KB map replaced.
                 var fits = device.GetInstallConfiguration(Comp(new UpdateInfo("gmapsupp.img", "PreProgrammedMaps", "", false, 350)));
@@ -162,11 +155,11 @@ namespace Dorleren.Tests
             using (var unit = Unit(sd: true))
             {
                 unit.Put(Internal + @"\Dorleren\gmapsupp.img", 100);
-                SetFree(unit, Internal, 100);
+                unit.SetFree(100, Internal);
                 var device = Open(unit);
                 Assert.False(device.HasSdCard);
                 unit.Write(Sd + @"\Dorleren\gmappupdate.gsd", "");
-                SetFree(unit, Sd, 1000);
+                unit.SetFree(1000, Sd);
                 device.CheckForSd();
                 Loaded(device);
                 Assert.True(device.HasSdCard);

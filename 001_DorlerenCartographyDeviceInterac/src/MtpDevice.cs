@@ -493,11 +493,10 @@ namespace Dorleren.Cartography.DeviceInteraction
                     fileNames.RemoveAll(x => x.Equals(Name(oldFile.Key), StringComparison.InvariantCultureIgnoreCase));
                 }
             }
-            if ((matchingPromFile == null && PromFiles.Count == 1 && (matchingPromFile = Find(PromFiles[0].FullName)) != null)
-                || (matchingPromFile == null && (matchingPromFile = FindSdMapImage(updateArea)) != null)
-                || (matchingPromFile == null && (matchingPromFile = Find(Path.Combine(PromPath, "gmapsupp.img"))) != null))
+            if (matchingPromFile == null)
             {
-                Credit(matchingPromFile);
+                matchingPromFile = (PromFiles.Count == 1 ? Find(PromFiles[0].FullName) : null) ?? FindSdMapImage(updateArea) ?? Find(Path.Combine(PromPath, "gmapsupp.img"));
+                if (matchingPromFile != null) Credit(matchingPromFile);
             }
             foreach (var file in NamedFiles(fileNames))
             {
@@ -779,18 +778,12 @@ namespace Dorleren.Cartography.DeviceInteraction
             return id;
         }
 
+        /// <summary>
+        /// The SD card's files come first, as MassStorageDevice's mapping has them.
+        /// </summary>
         private Dictionary<string, List<FileInfo>> GetPartNumberToFileMapping()
         {
-            var mapping = Utilities.GetPartNumberToFileMapping(m_DeviceXml, m_Drive, null);
-            if (m_SdDrive != null)
-            {
-                // The SD card's files come first, as MassStorageDevice's mapping has them.
-                foreach (var sd in Utilities.GetPartNumberToFileMapping(m_DeviceXml, m_SdDrive, null))
-                {
-                    mapping[sd.Key].InsertRange(0, sd.Value);
-                }
-            }
-            return mapping;
+            return Utilities.GetPartNumberToFileMapping(m_DeviceXml, m_SdDrive == null ? new[] { m_Drive } : new[] { m_SdDrive, m_Drive });
         }
 
         private List<MtpObject> GetVoiceFilesToRemove()

@@ -83,6 +83,14 @@ namespace Dorleren.Cartography.DeviceInteraction
         /// </summary>
         public static Dictionary<string, List<FileInfo>> GetPartNumberToFileMapping(XElement deviceXml, string drive, DriveInfo sdDrive)
         {
+            return GetPartNumberToFileMapping(deviceXml, sdDrive == null ? new[] { drive } : new[] { sdDrive.Name, drive });
+        }
+
+        /// <summary>
+        /// The same over the given roots, in their order.
+        /// </summary>
+        public static Dictionary<string, List<FileInfo>> GetPartNumberToFileMapping(XElement deviceXml, params string[] roots)
+        {
             var mapping = new Dictionary<string, List<FileInfo>>();
             foreach (var e in deviceXml.ElementAnyNS("MassStorageMode").ElementsAnyNS("UpdateFile"))
             {
@@ -97,7 +105,6 @@ namespace Dorleren.Cartography.DeviceInteraction
                 {
                     mapping[pn.Value] = files = new List<FileInfo>();
                 }
-                var roots = sdDrive == null ? new[] { drive } : new[] { sdDrive.Name, drive };
                 foreach (var file in roots.Select(r => new FileInfo(Path.Combine(r, relative, name.Value))))
                 {
                     if (!files.Any(f => EqualsIgnoreCase(f.FullName, file.FullName)))

@@ -172,21 +172,18 @@ namespace PortableDeviceApiLib
             return parentId == "DEVICE" ? name : parentId + "\\" + name;
         }
 
-        /// <summary>Free bytes of the storage holding the object id, and its capacity.</summary>
-        public long FreeSpace(string objectId, out long capacity)
+        /// <summary>Free bytes of the storage holding the object id.</summary>
+        public long FreeSpace(string objectId)
         {
             var storage = PathOf(objectId.Split('\\')[0]);
             var capacityFile = storage + ".capacity";
             if (File.Exists(capacityFile))
             {
-                capacity = long.Parse(File.ReadAllText(capacityFile).Trim());
-                return capacity - new DirectoryInfo(storage).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+                return long.Parse(File.ReadAllText(capacityFile).Trim()) - new DirectoryInfo(storage).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
             }
             var full = Path.GetFullPath(storage);
-            var drive = DriveInfo.GetDrives().Where(d => d.IsReady && full.StartsWith(d.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase))
-                                 .OrderByDescending(d => d.RootDirectory.FullName.Length).First();
-            capacity = drive.TotalSize;
-            return drive.AvailableFreeSpace;
+            return DriveInfo.GetDrives().Where(d => d.IsReady && full.StartsWith(d.RootDirectory.FullName, StringComparison.OrdinalIgnoreCase))
+                            .OrderByDescending(d => d.RootDirectory.FullName.Length).First().AvailableFreeSpace;
         }
     }
 
@@ -201,12 +198,10 @@ namespace PortableDeviceApiLib
         public static readonly Guid Folder = new Guid("27E2E392-A111-48E0-AB0C-E17705A05F85");
         public static readonly Guid GenericFile = new Guid("0085E0A6-8D34-45D7-BC5C-447E59C73D48");
         public static readonly Guid StorageCategory = new Guid("23F05BBC-15DE-4C2A-A55B-A9AF5CE412EF");
-        public static readonly Guid FormatUnspecified = new Guid("30000000-AE6C-4804-98BA-C57B46965FE7");
-        public static readonly Guid FormatPropertiesOnly = new Guid("30010000-AE6C-4804-98BA-C57B46965FE7");
-        public static _tagpropertykey ObjectId = Key(Object, 2), ParentId = Key(Object, 3), Name = Key(Object, 4),
-            Format = Key(Object, 6), ContentType = Key(Object, 7), Size = Key(Object, 11), OriginalFileName = Key(Object, 12),
+        public static _tagpropertykey ParentId = Key(Object, 3), Name = Key(Object, 4),
+            ContentType = Key(Object, 7), Size = Key(Object, 11), OriginalFileName = Key(Object, 12),
             FunctionalCategory = Key(new Guid("8F052D93-ABCA-4FC5-A5AC-B01DF4DBE598"), 2),
-            StorageType = Key(StorageProps, 2), Capacity = Key(StorageProps, 4), FreeSpace = Key(StorageProps, 5),
+            StorageType = Key(StorageProps, 2), FreeSpace = Key(StorageProps, 5),
             CommandCategory = Key(CategoryCommon, 1001), CommandId = Key(CategoryCommon, 1002), Hresult = Key(CategoryCommon, 1003),
             StorageObjectId = Key(CategoryStorage, 1001);
 

@@ -94,38 +94,33 @@ namespace PortableDeviceApiLib
             m_Unit.Check();
             var path = m_Unit.Existing(pszObjectID);
             var values = new PortableDeviceValuesClass();
-            string name = Path.GetFileName(path), parent = pszObjectID == "DEVICE" ? "" : pszObjectID.IndexOf('\\') < 0 ? "DEVICE" : pszObjectID.Substring(0, pszObjectID.LastIndexOf('\\'));
-            values.Set(Keys.ObjectId, pszObjectID);
-            values.Set(Keys.ParentId, parent);
+            string name = Path.GetFileName(path);
             values.Set(Keys.Name, name);
             if (m_Unit.IsStorage(pszObjectID))
             {
-                long capacity, free = m_Unit.FreeSpace(pszObjectID, out capacity);
                 values.Set(Keys.ContentType, Keys.FunctionalObject);
                 values.Set(Keys.FunctionalCategory, Keys.StorageCategory);
                 values.Set(Keys.StorageType, name.IndexOf("SD", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Card", StringComparison.OrdinalIgnoreCase) >= 0 ? 4u : 3u);
-                values.Set(Keys.FreeSpace, (ulong)Math.Max(0, free));
-                values.Set(Keys.Capacity, (ulong)capacity);
+                values.Set(Keys.FreeSpace, (ulong)Math.Max(0, m_Unit.FreeSpace(pszObjectID)));
             }
             else if (pszObjectID != "DEVICE")
             {
                 bool isFolder = Directory.Exists(path);
                 values.Set(Keys.OriginalFileName, name);
                 values.Set(Keys.ContentType, isFolder ? Keys.Folder : Keys.GenericFile);
-                values.Set(Keys.Format, isFolder ? Keys.FormatPropertiesOnly : Keys.FormatUnspecified);
                 if (!isFolder) values.Set(Keys.Size, (ulong)new FileInfo(path).Length);
             }
             ppValues = values;
         }
 
-        /// <summary>Reads the data of a file object (dwMode STGM_READ) or replaces it (STGM_WRITE, STGM_READWRITE).</summary>
+        /// <summary>Reads the data of a file object (dwMode STGM_READ, the only mode asked for).</summary>
         public void GetStream(string pszObjectID, ref _tagpropertykey key, uint dwMode, ref uint pdwOptimalBufferSize, out IStream ppStream)
         {
             m_Unit.Check();
             var path = m_Unit.Existing(pszObjectID);
             if (!File.Exists(path)) throw Unit.Error(Unit.NotFound);
             pdwOptimalBufferSize = BufferSize;
-            ppStream = new DataStream(m_Unit, new FileStream(path, (dwMode & 3) == 0 ? FileMode.Open : FileMode.Create, (dwMode & 3) == 0 ? FileAccess.Read : FileAccess.ReadWrite), null, pszObjectID);
+            ppStream = new DataStream(m_Unit, File.OpenRead(path), null, pszObjectID);
         }
 
         /// <summary>Creates a folder under WPD_OBJECT_PARENT_ID named WPD_OBJECT_NAME.</summary>
@@ -143,8 +138,7 @@ namespace PortableDeviceApiLib
             string id, path = NewObject(pValues, out id);
             ulong size;
             pValues.GetUnsignedLargeIntegerValue(ref Keys.Size, out size);
-            long capacity;
-            if ((long)size > m_Unit.FreeSpace(id, out capacity)) throw Unit.Error(Unit.DiskFull);
+            if ((long)size > m_Unit.FreeSpace(id)) throw Unit.Error(Unit.DiskFull);
             pdwOptimalWriteBufferSize = BufferSize;
             ppData = new DataStream(m_Unit, new FileStream(path + ".partial", FileMode.Create), path, id) { Expected = (long)size };
         }

@@ -193,9 +193,8 @@ namespace UpdateServer
             var host = BaseUrl(context) + "/support/";
             if (path == "WUSoftwareUpdate.jsp")
             {
-                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                body = body.StartsWith("req=") ? body.Substring(4) : body;
-                var request = XElement.Parse(body.StartsWith("<") ? body : WebUtility.UrlDecode(body));
+                // The form's one field, req=<xml>.
+                var request = XElement.Parse(WebUtility.UrlDecode(new StreamReader(context.Request.InputStream).ReadToEnd()).Substring(4));
                 XNamespace ns = request.GetDefaultNamespace();
                 var partNumber = (string)request.Descendants(ns + "PartNumber").First();
                 var firmware = Versions(Path.Combine(s_Data, "firmware", partNumber)).FirstOrDefault();

@@ -25,7 +25,6 @@
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_WRITE_FAULT 29
-#define ERROR_FILE_EXISTS 80
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_DISK_FULL 112
 #define ERROR_INVALID_NAME 123
@@ -143,7 +142,6 @@ int CopyFileEx(const char *src, const char *dst, progress_routine progress, void
         return fail(ERROR_FILE_NOT_FOUND);
     }
     int exists = stat(d, &ds) == 0;
-    if (exists && (flags & 1)) { close(in); return fail(ERROR_FILE_EXISTS); }
     snprintf(dir, sizeof dir, "%s", d);
     char *slash = strrchr(dir, '/');
     if (slash) *(slash == dir ? slash + 1 : slash) = 0; else strcpy(dir, ".");
@@ -210,14 +208,12 @@ void *CreateFile(const char *name, int access, int share, void *sa, int disposit
 {
     char p[PATH_MAX];
     size_t pre = strlen(VOLUME_PREFIX), len = strlen(name);
-    if (!strncmp(name, VOLUME_PREFIX, pre) && len > pre && name[len - 1] == '}') {
-        snprintf(p, sizeof p, "%.*s", (int)(len - pre - 1), name + pre);
-    } else if (disposition == 3) { /* OPEN_EXISTING is the only disposition used */
-        fix_path(name, p);
-    } else {
+    /* Only the volume names of GetVolumeNameForVolumeMountPoint are opened. */
+    if (strncmp(name, VOLUME_PREFIX, pre) || len <= pre || name[len - 1] != '}') {
         errno = ERROR_INVALID_PARAMETER;
         return (void *)(intptr_t)-1;
     }
+    snprintf(p, sizeof p, "%.*s", (int)(len - pre - 1), name + pre);
     for (int i = 0; i < MAX_HANDLES; i++) {
         if (used[i]) continue;
         int fd = open(p, O_RDONLY);

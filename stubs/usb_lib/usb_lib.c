@@ -19,12 +19,20 @@ static char dev[1024];
 static unsigned char q[QMAX][BUF];
 static int qhead, qcount, xfer = -1;
 
+/* The path of a file of the unit's folder; out holds 1200 chars. */
+static char *at(char *out, const char *name)
+{
+    snprintf(out, 1200, "%s/%s", dev, name);
+    return out;
+}
+
 static FILE *open_in(const char *name, const char *mode)
 {
     char p[1200];
-    snprintf(p, sizeof p, "%s/%s", dev, name);
-    return fopen(p, mode);
+    return fopen(at(p, name), mode);
 }
+
+static uint32_t le32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
 
 static unsigned long num(const char *name)
 {
@@ -45,8 +53,7 @@ static int answering(void)
 {
     char p[1200];
     struct stat st;
-    snprintf(p, sizeof p, "%s/noanswer", dev);
-    return stat(dev, &st) == 0 && stat(p, &st) != 0;
+    return stat(dev, &st) == 0 && stat(at(p, "noanswer"), &st) != 0;
 }
 
 static void put(int id, const unsigned char *d, uint32_t n)
@@ -150,11 +157,9 @@ static void region_size(int r)
 static void erase(int r)
 {
     char p[64], f[1200];
-    snprintf(f, sizeof f, "%s/regions", dev);
-    mkdir(f, 0777);
+    mkdir(at(f, "regions"), 0777);
     region_path(p, r, "bin");
-    snprintf(f, sizeof f, "%s/%s", dev, p);
-    unlink(f);
+    unlink(at(f, p));
     region_path(p, r, "part");
     FILE *h = open_in(p, "wb");
     if (h) fclose(h);
@@ -168,7 +173,7 @@ static void chunk(const unsigned char *d, uint32_t n)
     region_path(p, xfer, "part");
     FILE *f = open_in(p, "r+b");
     if (!f) return;
-    fseek(f, d[0] | d[1] << 8 | d[2] << 16 | (long)d[3] << 24, SEEK_SET);
+    fseek(f, le32(d), SEEK_SET);
     fwrite(d + 4, 1, n - 4, f);
     fclose(f);
 }
@@ -179,9 +184,7 @@ static void complete(int r)
     if (r != xfer) return;
     region_path(a, r, "part");
     region_path(b, r, "bin");
-    snprintf(pa, sizeof pa, "%s/%s", dev, a);
-    snprintf(pb, sizeof pb, "%s/%s", dev, b);
-    rename(pa, pb);
+    rename(at(pa, a), at(pb, b));
     xfer = -1;
 }
 
@@ -201,7 +204,7 @@ unsigned char USB_send_data(const unsigned char *p, unsigned long long size)
     for (int i = 0; !answering(); i++) { if (i == 50) return 0; usleep(100000); }
     if (size < 12) return 0;
     int type = p[0], id = p[4] | p[5] << 8;
-    uint32_t n = p[8] | p[9] << 8 | p[10] << 16 | (uint32_t)p[11] << 24;
+    uint32_t n = le32(p + 8);
     const unsigned char *d = p + 12;
     if (n > size - 12) n = size - 12;
     if (type == 0 && id == 16) qcount = 0; /* reset: pending replies dropped */
@@ -222,14 +225,13 @@ unsigned char USB_send_data(const unsigned char *p, unsigned long long size)
 void USB_get_info(unsigned char *isData, uint32_t *size)
 {
     *isData = qcount > 0;
-    *size = qcount > 0 ? 12 + (q[qhead][8] | q[qhead][9] << 8 | q[qhead][10] << 16 | (uint32_t)q[qhead][11] << 24) : 0;
+    *size = qcount > 0 ? 12 + le32(q[qhead] + 8) : 0;
 }
 
 void USB_get_data(unsigned char *buf)
 {
     if (qcount == 0) return;
-    uint32_t n = q[qhead][8] | q[qhead][9] << 8 | q[qhead][10] << 16 | (uint32_t)q[qhead][11] << 24;
-    memcpy(buf, q[qhead], 12 + n);
+    memcpy(buf, q[qhead], 12 + le32(q[qhead] + 8));
     qhead = (qhead + 1) % QMAX;
     qcount--;
 }

@@ -57,7 +57,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         public FirmwareUpdateControl()
         {
             InitializeComponent();
-            x_DeviceSearchText.Text = Properties.Resources.SearchForDevicesButton;
 
             m_FirmwareUpdateWorker = new BackgroundWorker();
             m_FirmwareUpdateWorker.DoWork += m_FirmwareUpdateWorker_DoWork;

@@ -124,7 +124,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            App.MainWindow.x_AdvancedOptionsButton.Visibility = Visibility.Hidden;
             // The available updates are fetched in the background after the unit was picked.
             var worker = App.MainWindow.updateInfoWorker;
             if (worker != null && worker.IsBusy)
