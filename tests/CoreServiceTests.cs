@@ -5,7 +5,10 @@ namespace Dorleren.Tests
     using System.IO;
     using System.Linq;
     using System.Net;
+    using System.Security.Cryptography;
     using System.Text;
+    using System.Threading.Tasks;
+    using System.Xml.Linq;
     using Dorleren.Cartography.MapUpdate.Client.Core;
     using Dorleren.Cartography.MapUpdate.Client.Core.ServiceWrappers;
     using Ionic.Zip;
@@ -96,18 +99,22 @@ namespace Dorleren.Tests
         [Fact]
         public void Downloader_pauses_and_resumes_partial_files()
         {
-            var bytes = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7 / 3)).ToArray();
+            var bytes = Enumerable.Range(0, 20000000).Select(i => (byte)(i * 7 / 3)).ToArray();
             CoreServer.Data(@"files/big.bin", bytes);
             var local = Path.Combine(CoreServer.Temp(), "big.bin");
             // The first range as far as an earlier, paused run had fetched it.
             File.WriteAllBytes(local + ".part0", bytes.Take(1000).ToArray());
             var downloader = new MultiThreadedDownloader();
             downloader.AddDownload(CoreServer.Url + "/files/big.bin", local, 3, true, true);
-            // Paused before its run starts, as while the map builder reads the manifest.
+            // Paused during the transfer, as the install screen's pause does: the connections are dropped.
+            var paused = Task.Run(() => CoreServer.Run(downloader));
+            while (downloader.Progress <= 100.0 * 1000 / bytes.Length && !paused.IsCompleted)
+            {
+            }
             downloader.PauseDownload();
-            Assert.True(CoreServer.Run(downloader).Cancelled);
+            Assert.True(paused.Result.Cancelled);
             Assert.False(File.Exists(local));
-            Assert.Equal(100.0 * 1000 / bytes.Length, downloader.Progress, 6);
+            Assert.InRange(downloader.Progress, 0, 99);
             var resumed = CoreServer.Run(downloader);
             Assert.Null(resumed.Error);
             Assert.False(resumed.Cancelled);
@@ -143,6 +150,22 @@ namespace Dorleren.Tests
             var folder = CoreServer.Temp();
             Assert.True(MapBuilder.BuildMap(region.ManifestUrl, folder, Path.Combine(folder, "gmapsupp.img"), new MultiThreadedDownloader()));
             Assert.Equal("first-second-third", File.ReadAllText(Path.Combine(folder, "gmapsupp.img")));
+        }
+
+        [Fact]
+        public void Map_builder_reads_parts_that_are_files_on_the_DVD()
+        {
+            var dvd = CoreServer.Temp();
+            var manifest = new XElement("Manifest");
+            foreach (var part in new[] { "first-", "second" })
+            {
+                File.WriteAllText(Path.Combine(dvd, part + ".bin"), part);
+                manifest.Add(new XElement("Part", new XAttribute("Url", part + ".bin"), new XAttribute("Md5", BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(part))).Replace("-", ""))));
+            }
+            manifest.Save(Path.Combine(dvd, "manifest.xml"));
+            var folder = CoreServer.Temp();
+            Assert.True(MapBuilder.BuildMap(Path.Combine(dvd, "manifest.xml"), folder, Path.Combine(folder, "ComputerInstall.msi"), new MultiThreadedDownloader()));
+            Assert.Equal("first-second", File.ReadAllText(Path.Combine(folder, "ComputerInstall.msi")));
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
 
     /// <summary>
     /// Builds a region's map image: the manifest at the region's ManifestUrl lists the image's parts
-    /// (&lt;Manifest&gt;&lt;Part Url="" Size="" Md5=""/&gt;...), which are downloaded and joined in order.
+    /// (&lt;Manifest&gt;&lt;Part Url="" Size="" Md5=""/&gt;...), which are downloaded (or, as files, read in place) and joined in order.
     /// </summary>
     public static class MapBuilder
     {
@@ -44,13 +44,19 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             }
 
             Directory.CreateDirectory(downloadFolder);
-            var parts = manifest.Elements("Part").Select((x, i) => new
+            // A part's Url is taken relative to the manifest; a part that is a file (on the DVD) is read in place.
+            var parts = manifest.Elements("Part").Select((x, i) =>
             {
-                Url = (string)x.Attribute("Url"),
-                Md5 = (string)x.Attribute("Md5"),
-                File = Path.Combine(downloadFolder, i + "_" + Path.GetFileName(new Uri((string)x.Attribute("Url")).LocalPath))
+                var url = new Uri(new Uri(manifestUrl), (string)x.Attribute("Url"));
+                return new
+                {
+                    Url = url.AbsoluteUri,
+                    Md5 = (string)x.Attribute("Md5"),
+                    IsFile = url.IsFile,
+                    File = url.IsFile ? url.LocalPath : Path.Combine(downloadFolder, i + "_" + Path.GetFileName(url.LocalPath))
+                };
             }).ToList();
-            parts.ForEach(x => downloader.AddDownload(x.Url, x.File, ThreadsPerPart, true, false));
+            parts.Where(x => !x.IsFile).ToList().ForEach(x => downloader.AddDownload(x.Url, x.File, ThreadsPerPart, true, false));
 
             AsyncCompletedEventArgs result = null;
             using (var finished = new ManualResetEvent(false))
@@ -84,7 +90,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
                 }
                 if (!string.Equals(GetMd5(part.File), part.Md5, StringComparison.OrdinalIgnoreCase))
                 {
-                    File.Delete(part.File);
+                    if (!part.IsFile)
+                    {
+                        File.Delete(part.File);
+                    }
                     throw new MapBuilderException("MD5 of map part differs: " + part.Url);
                 }
             }

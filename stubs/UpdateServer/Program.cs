@@ -86,7 +86,15 @@ namespace UpdateServer
             }
             catch (Exception ex)
             {
-                Send(response, ex.ToString(), 500);
+                try
+                {
+                    Send(response, ex.ToString(), 500);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The answer was under way when the client dropped it (a paused download): only this answer ends.
+                    response.Abort();
+                }
             }
         }
 

@@ -41,11 +41,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         }
 
         /// <summary>
-        /// True when the map files come from a DVD holding the current map.
+        /// True when the map files come from a DVD configured DVD-only or holding the current map.
         /// </summary>
         internal static bool IsDvdInstall
         {
-            get { return RmuConfig.IsInstallFromDvd && Utilities.IsDvdMapCurrent(); }
+            get { return RmuConfig.IsInstallFromDvd && (Utilities.IsUpdateDvdOnly() || Utilities.IsDvdMapCurrent()); }
         }
 
         internal static ImageSource GetRegionImage(GetMapRegionInfo region)
@@ -240,7 +240,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         }
 
         /// <summary>
-        /// Shows the region, runs the fit check when the unit gets a region not yet checked, and updates the estimate.
+        /// Shows the region, runs the fit check when the unit gets a region not yet checked or one that did not fit, and updates the estimate.
         /// </summary>
         void Refresh()
         {
@@ -253,7 +253,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             x_RegionText.Text = String.Format("{0} ({1} MB)", region.RegionName, region.MapSize / 1024);
             x_RegionImage.Source = GetRegionImage(region);
 
-            if (location != InstallLocations.ComputerOnly && m_CanInstallOnUnit && region != m_CheckedRegion)
+            if (location != InstallLocations.ComputerOnly && m_CanInstallOnUnit && (region != m_CheckedRegion || (!m_IsFit && !m_IsChecking)))
             {
                 m_CheckedRegion = region;
                 m_IsFit = false;

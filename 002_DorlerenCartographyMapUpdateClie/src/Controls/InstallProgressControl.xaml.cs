@@ -27,6 +27,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         private volatile bool m_IsPaused;
         private volatile bool m_IsDeviceNeeded;
         private volatile bool m_IsDownloading;
+        private volatile bool m_IsStopped;
         private volatile string m_Status;
         /// <summary>
         /// Progress of the current step in percent, for the steps that are not downloads.
@@ -126,6 +127,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             }
 
             m_IsDeviceNeeded = RmuConfig.InstallLocation != InstallLocations.ComputerOnly;
+            // Runs after MainWindow.Window_Closing, which stops the copy once the close is confirmed.
+            App.MainWindow.Closing += (s, args) => m_IsStopped = !args.Cancel;
             // The status file lets an interrupted install be resumed at the next start.
             Utilities.SaveStatus();
             m_ProgressTimer.Start();
@@ -151,7 +154,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             }
             else if (location != InstallLocations.ComputerOnly)
             {
-                image = new FileInfo(Path.Combine(folder, region.PartNumber + ".img"));
+                // The device code takes an image whose name holds a "1" for a supplemental one.
+                image = new FileInfo(Path.Combine(folder, "gmapprom.img"));
                 // The additions are queued first; the map build downloads the whole queue.
                 Download(() =>
                 {
@@ -185,6 +189,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 // Works out the free space and which files go to the SD card.
                 target.GetInstallConfiguration(components);
                 target.UpdateFilesOnDevice(components, (done, total) => m_Progress = total > 0 ? done * 100.0 / total : 0, RmuLogger.Log);
+                // A stopped copy leaves the status file, so the install is offered for resume at the next start.
+                e.Cancel = m_IsStopped;
+                if (e.Cancel)
+                    return;
+
                 m_IsDeviceNeeded = false;
                 RmuLogger.Log("Map files copied to the device");
             }
@@ -279,6 +288,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             // Errors go to the application's handler (download, map build and map image messages).
             if (e.Error != null)
                 throw e.Error;
+            if (e.Cancelled)
+                return;
 
             RmuLogger.Log("Install finished");
             m_IsFinished = true;
