@@ -97,7 +97,7 @@ namespace Dorleren.Tests
         }
 
         [Fact]
-        public void Downloader_pauses_and_resumes_partial_files()
+        public async Task Downloader_pauses_and_resumes_partial_files()
         {
             var bytes = Enumerable.Range(0, 20000000).Select(i => (byte)(i * 7 / 3)).ToArray();
             CoreServer.Data(@"files/big.bin", bytes);
@@ -112,7 +112,7 @@ namespace Dorleren.Tests
             {
             }
             downloader.PauseDownload();
-            Assert.True(paused.Result.Cancelled);
+            Assert.True((await paused).Cancelled);
             Assert.False(File.Exists(local));
             Assert.InRange(downloader.Progress, 0, 99);
             var resumed = CoreServer.Run(downloader);

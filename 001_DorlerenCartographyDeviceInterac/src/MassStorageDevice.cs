@@ -615,8 +615,15 @@ namespace Dorleren.Cartography.DeviceInteraction
                 logger("There is not enough free space: Expected Free - {0}\tTotal File Size - {1}", m_ExpectedFreeSpace, updateComponents.FilesToUpdate.Sum(x => x.Size));
 
                 // Not all of the files will fit so we have to determine what will go on and what will go where.
-                try { filesToUpdate = DetermineFileLocations(updateComponents.FilesToUpdate); }
-                catch { m_IsUpdating = false; throw; }
+                try
+                {
+                    filesToUpdate = DetermineFileLocations(updateComponents.FilesToUpdate);
+                }
+                catch
+                {
+                    m_IsUpdating = false;
+                    throw;
+                }
 
                 logger("There is now free space: Expected Free - {0}\tTotal File Size Internal - {1}\t\tExpected Free on SD - {2}\tTotal File Size SD - {3}", m_ExpectedFreeSpace, filesToUpdate.Where(x => !x.IsInstallToSd).Sum(x => x.Size), m_ExpectedFreeSpaceOnSd, filesToUpdate.Where(x => x.IsInstallToSd).Sum(x => x.Size));
             }
@@ -942,8 +949,15 @@ namespace Dorleren.Cartography.DeviceInteraction
                         catch{}
 
                         // share delegate
-                        try { NativeMethods.CopyFile(info.FileLocation, location, MapCopyCallback); }
-                        catch { m_IsUpdating = false; throw; }
+                        try
+                        {
+                            NativeMethods.CopyFile(info.FileLocation, location, MapCopyCallback);
+                        }
+                        catch
+                        {
+                            m_IsUpdating = false;
+                            throw;
+                        }
                     }
                     // The running byte total moves forward only after a file finishes. The
                     // callback adds the bytes copied of the current file to it.

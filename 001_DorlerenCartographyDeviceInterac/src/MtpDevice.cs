@@ -381,7 +381,10 @@ namespace Dorleren.Cartography.DeviceInteraction
                     {
                         try
                         {
-                            if (Delete(file.FullName)) logger("Deleted file: " + file.FullName);
+                            if (Delete(file.FullName))
+                            {
+                                logger("Deleted file: " + file.FullName);
+                            }
                         }
                         catch (Exception)
                         {
@@ -460,7 +463,10 @@ namespace Dorleren.Cartography.DeviceInteraction
             {
                 Write(target, source, (done, total) =>
                 {
-                    if (install != null) install(done, total);
+                    if (install != null)
+                    {
+                        install(done, total);
+                    }
                     return !m_StopFirmwareUpdate;
                 });
             }
@@ -496,7 +502,10 @@ namespace Dorleren.Cartography.DeviceInteraction
             if (matchingPromFile == null)
             {
                 matchingPromFile = (PromFiles.Count == 1 ? Find(PromFiles[0].FullName) : null) ?? FindSdMapImage(updateArea) ?? Find(Path.Combine(PromPath, "gmapsupp.img"));
-                if (matchingPromFile != null) Credit(matchingPromFile);
+                if (matchingPromFile != null)
+                {
+                    Credit(matchingPromFile);
+                }
             }
             foreach (var file in NamedFiles(fileNames))
             {
@@ -549,7 +558,10 @@ namespace Dorleren.Cartography.DeviceInteraction
                 string id;
                 fetched = 0;
                 ids.Next(1, out id, ref fetched);
-                if (fetched > 0) children.Add(id);
+                if (fetched > 0)
+                {
+                    children.Add(id);
+                }
             }
             while (fetched > 0);
             return children;
@@ -575,7 +587,10 @@ namespace Dorleren.Cartography.DeviceInteraction
                 int hr;
                 m_Device.SendCommand(0, parameters, out results);
                 results.GetErrorValue(ref PortableDevicePropKeys.PROPERTY_COMMON_HRESULT, out hr);
-                if (hr < 0) throw new COMException("The unit refused the command.", hr);
+                if (hr < 0)
+                {
+                    throw new COMException("The unit refused the command.", hr);
+                }
             });
         }
 
@@ -585,7 +600,10 @@ namespace Dorleren.Cartography.DeviceInteraction
             {
                 Write(location, source, (done, total) =>
                 {
-                    if (progress != null) progress(m_CumulativeBytesTransferred + done, m_TotalUpdateSize);
+                    if (progress != null)
+                    {
+                        progress(m_CumulativeBytesTransferred + done, m_TotalUpdateSize);
+                    }
                     return !m_StopMapUpdate;
                 });
             }
@@ -732,9 +750,15 @@ namespace Dorleren.Cartography.DeviceInteraction
                 uint storageType;
                 string name;
                 values.GetGuidValue(ref PortableDevicePropKeys.OBJECT_CONTENT_TYPE, out contentType);
-                if (contentType != ContentTypeFunctionalObject) continue;
+                if (contentType != ContentTypeFunctionalObject)
+                {
+                    continue;
+                }
                 values.GetGuidValue(ref PortableDevicePropKeys.FUNCTIONAL_OBJECT_CATEGORY, out category);
-                if (category != FunctionalCategoryStorage) continue;
+                if (category != FunctionalCategoryStorage)
+                {
+                    continue;
+                }
                 values.GetUnsignedIntegerValue(ref PortableDevicePropKeys.STORAGE_TYPE, out storageType);
                 values.GetStringValue(ref PortableDevicePropKeys.OBJECT_NAME, out name);
                 if (storageType == StorageTypeRemovableRam && m_SdStorageId == null)
@@ -757,10 +781,19 @@ namespace Dorleren.Cartography.DeviceInteraction
         private string FolderId(string path)
         {
             string key = Key(path), id = null;
-            if (key.Equals(Key(m_Drive), IgnoreCase)) return m_StorageId;
-            if (m_SdDrive != null && key.Equals(Key(m_SdDrive), IgnoreCase)) return m_SdStorageId;
+            if (key.Equals(Key(m_Drive), IgnoreCase))
+            {
+                return m_StorageId;
+            }
+            if (m_SdDrive != null && key.Equals(Key(m_SdDrive), IgnoreCase))
+            {
+                return m_SdStorageId;
+            }
             var folder = Find(key);
-            if (folder != null) return folder.Id;
+            if (folder != null)
+            {
+                return folder.Id;
+            }
             var parentId = FolderId(Parent(key));
             Call(() =>
             {
@@ -855,7 +888,10 @@ namespace Dorleren.Cartography.DeviceInteraction
                 try
                 {
                     // The replaced internal map image would otherwise still take its space.
-                    if (Delete(mapFileToReplace)) logger("Deleted file: " + mapFileToReplace);
+                    if (Delete(mapFileToReplace))
+                    {
+                        logger("Deleted file: " + mapFileToReplace);
+                    }
                 }
                 catch (Exception)
                 {

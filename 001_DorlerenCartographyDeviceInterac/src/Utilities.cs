@@ -18,15 +18,15 @@ namespace Dorleren.Cartography.DeviceInteraction
     internal static class Utilities
     {
         private const string UpdateHost = "http://www.device-updates.example/";
-        private static volatile bool s_IsFirmwareDownloading;
+        private static volatile bool m_IsFirmwareDownloading;
 
         /// <summary>
         /// True while a firmware download is in progress.
         /// </summary>
         public static bool IsFirmwareDownloading
         {
-            get { return s_IsFirmwareDownloading; }
-            set { s_IsFirmwareDownloading = value; }
+            get { return m_IsFirmwareDownloading; }
+            set { m_IsFirmwareDownloading = value; }
         }
 
         #region Strings and XML

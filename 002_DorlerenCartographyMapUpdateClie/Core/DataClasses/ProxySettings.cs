@@ -7,12 +7,4 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core.DataClasses
     {
         public bool UseSystemSettings { get; set; }
     }
-
-    /// <summary>
-    /// What is installed on the computer: the MSI package to run.
-    /// </summary>
-    public class ComputerInstallComponents
-    {
-        public string MsiPath { get; set; }
-    }
 }

@@ -102,7 +102,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                         error = args.Error;
                     }
                     else
+                    {
                         RmuLogger.Log("New client download completed");
+                    }
                     isDownloadFinished = true;
                 };
                 downloader.AddDownload(downloadURL, m_LocalFile, 6, false, true);
@@ -115,7 +117,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                 }
 
                 if (error != null)
+                {
                     throw error;
+                }
 
             }
 
