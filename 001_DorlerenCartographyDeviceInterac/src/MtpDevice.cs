@@ -1002,7 +1002,6 @@ namespace Dorleren.Cartography.DeviceInteraction
 
         private void StartEnumeration()
         {
-            StopEnumeration();
             m_StopEnumeration = false;
             IsLoadingFiles = true;
             m_Enumeration = new Thread(EnumerateFiles) { IsBackground = true };

@@ -15,9 +15,7 @@ namespace Dorleren.Cartography.DeviceInteraction
         public enum CopyProgressResult : uint
         {
             PROGRESS_CONTINUE = 0,
-            PROGRESS_CANCEL = 1,
-            PROGRESS_STOP = 2,
-            PROGRESS_QUIET = 3
+            PROGRESS_CANCEL = 1
         }
 
         public enum CopyProgressCallbackReason : uint

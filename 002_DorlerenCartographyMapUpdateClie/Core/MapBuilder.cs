@@ -11,7 +11,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
 
     /// <summary>
     /// Builds a region's map image: the manifest at the region's ManifestUrl lists the image's parts
-    /// (&lt;Manifest&gt;&lt;Part Url="" Size="" Md5=""/&gt;...), which are downloaded (or, as files, read in place) and joined in order.
+    /// (&lt;Manifest&gt;&lt;Part Url="" Md5=""/&gt;...), which are downloaded (or, as files, read in place) and joined in order.
     /// </summary>
     public static class MapBuilder
     {

@@ -40,7 +40,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             }
             catch (WebException ex)
             {
-                return ex.Response != null;
+                using (ex.Response)
+                {
+                    return ex.Response != null;
+                }
             }
         }
 

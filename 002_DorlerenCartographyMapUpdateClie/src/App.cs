@@ -397,7 +397,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 				// The dictionary is shared by both workers, so adding is locked; a duplicate provider
 				// key throws ArgumentException, which is only logged.
 				var eula = ServiceInteraction.GetEula(provider, Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.Language);
-				lock (RmuConfig.EulaTexts) RmuConfig.EulaTexts.Add(provider, eula);
+				lock (RmuConfig.EulaTexts)
+				{
+					RmuConfig.EulaTexts.Add(provider, eula);
+				}
 			}
 			catch (ArgumentException)
 			{
@@ -413,7 +416,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 				try
 				{
 					var eula = ServiceInteraction.GetEula(provider, "ENU");
-					lock (RmuConfig.EulaTexts) RmuConfig.EulaTexts.Add(provider, eula);
+					lock (RmuConfig.EulaTexts)
+					{
+						RmuConfig.EulaTexts.Add(provider, eula);
+					}
 				}
 				catch (ArgumentException)
 				{

@@ -10,4 +10,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
     public delegate void ModalViewClosedHandler(object sender, EventArgs e);
 
     public delegate void NavigationDelegate();
+
+    /// <summary>
+    /// Signature of a handler for device list changes.
+    /// </summary>
+    public delegate void DeviceChange();
 }

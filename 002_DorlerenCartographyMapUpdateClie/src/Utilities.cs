@@ -183,6 +183,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 		}
 
 		/// <summary>
+		///     True when the map files come from a DVD configured DVD-only or holding the current map
+		/// </summary>
+		internal static bool IsDvdInstall {
+			get { return RmuConfig.IsInstallFromDvd && (IsUpdateDvdOnly() || IsDvdMapCurrent()); }
+		}
+
+		/// <summary>
 		///     Returns whether a new PC version of the update client is required to proceed with the update
 		/// </summary>
 		/// <returns>True/False</returns>

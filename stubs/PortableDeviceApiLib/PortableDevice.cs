@@ -15,18 +15,11 @@ namespace PortableDeviceApiLib
     using System.Runtime.InteropServices;
     using PortableDeviceTypesLib;
 
-    public interface IPortableDeviceManager
-    {
-        void GetDevices(ref string pPnPDeviceIDs, ref uint pcPnPDeviceIDs);
-
-        void RefreshDeviceList();
-    }
-
     /// <summary>
     /// Like the interop, whose ref string receives only the first element of the native array: with a count of 0
     /// the count of units is returned, otherwise the first unit's id.
     /// </summary>
-    public class PortableDeviceManagerClass : IPortableDeviceManager
+    public class PortableDeviceManagerClass
     {
         public virtual void GetDevices(ref string pPnPDeviceIDs, ref uint pcPnPDeviceIDs)
         {
@@ -50,18 +43,7 @@ namespace PortableDeviceApiLib
         }
     }
 
-    public interface IPortableDevice
-    {
-        void Open(string pszPnPDeviceID, IPortableDeviceValues pClientInfo);
-
-        void SendCommand(uint dwFlags, IPortableDeviceValues pParameters, out IPortableDeviceValues ppResults);
-
-        void Content(out IPortableDeviceContent ppContent);
-
-        void Close();
-    }
-
-    public class PortableDeviceClass : IPortableDevice
+    public class PortableDeviceClass
     {
         private Unit m_Unit;
 

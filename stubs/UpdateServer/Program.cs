@@ -188,7 +188,7 @@ namespace UpdateServer
                 var region = path.Substring(9);
                 var parts = Directory.GetFiles(Path.Combine(s_Data, "maps", region)).OrderBy(x => x, StringComparer.Ordinal).Select(x => new XElement("Part",
                     new XAttribute("Url", BaseUrl(context) + Service + "maps/" + region + "/" + Path.GetFileName(x)),
-                    new XAttribute("Size", new FileInfo(x).Length), new XAttribute("Md5", Md5(x))));
+                    new XAttribute("Md5", Md5(x))));
                 Send(context.Response, new XElement("Manifest", parts).ToString());
                 return;
             }

@@ -9,11 +9,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Classes
 	using PortableDeviceApiLib;
 
 	/// <summary>
-	/// Signature of a handler for device list changes.
-	/// </summary>
-	public delegate void DeviceChange();
-
-	/// <summary>
 	/// Keeps the list of attached units: mass-storage drives, MTP units and Dorleren-mode USB units.
 	/// </summary>
 	public static class DeviceManager

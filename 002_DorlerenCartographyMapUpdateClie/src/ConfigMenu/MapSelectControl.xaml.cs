@@ -8,7 +8,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.ConfigMenu
 {
     /// <summary>
     /// Interaction logic for MapSelectControl.xaml: the choice of map region, opened with the install options button
-    /// and left with the same button (Back). A region that fits is kept for <see cref="ConfigureInstallControl"/>.
+    /// and left with the same button (Back). <see cref="ConfigureInstallControl"/> checks that the chosen region fits.
     /// </summary>
     public partial class MapSelectControl : UserControl, IScreenControl
     {
@@ -40,15 +40,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.ConfigMenu
 
         #endregion
 
-        bool IsUnitInstall
-        {
-            get { return RmuConfig.UpdateTarget != null && RmuConfig.InstallLocation != InstallLocations.ComputerOnly; }
-        }
-
         void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // The colour of a region tells whether it fits on the unit, which only matters when the unit gets it.
-            if (!IsUnitInstall)
+            if (RmuConfig.UpdateTarget == null || RmuConfig.InstallLocation == InstallLocations.ComputerOnly)
             {
                 x_RegionListBox.ItemTemplate = null;
                 x_RegionListBox.DisplayMemberPath = "RegionName";
@@ -68,23 +63,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.ConfigMenu
             if (region == RmuConfig.SelectedRegion)
                 return;
 
-            if (!IsUnitInstall)
-            {
-                Select(region);
-                return;
-            }
-
-            ConfigureInstallControl.CheckFit(region, fits =>
-            {
-                if (fits)
-                    Select(region);
-                else
-                    x_RegionListBox.SelectedItem = RmuConfig.SelectedRegion;
-            });
-        }
-
-        void Select(GetMapRegionInfo region)
-        {
             RmuLogger.Log("Region selected: " + region.RegionName);
             RmuConfig.SelectedRegion = region;
         }

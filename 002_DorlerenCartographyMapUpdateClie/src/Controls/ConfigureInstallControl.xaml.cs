@@ -40,17 +40,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             InitializeComponent();
         }
 
-        /// <summary>
-        /// True when the map files come from a DVD configured DVD-only or holding the current map.
-        /// </summary>
-        internal static bool IsDvdInstall
-        {
-            get { return RmuConfig.IsInstallFromDvd && (Utilities.IsUpdateDvdOnly() || Utilities.IsDvdMapCurrent()); }
-        }
-
         internal static ImageSource GetRegionImage(GetMapRegionInfo region)
         {
-            if (IsDvdInstall)
+            if (Utilities.IsDvdInstall)
                 return Utilities.GetRegionImageFromDvd(region.PartNumber);
             return String.IsNullOrEmpty(region.GraphicUrl) ? null : new BitmapImage(new Uri(region.GraphicUrl));
         }
@@ -59,7 +51,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
         /// Checks whether the region fits on the unit, opening the free-space or SD card dialog when that helps,
         /// and calls done with the outcome once any dialog is closed.
         /// </summary>
-        internal static void CheckFit(GetMapRegionInfo region, Action<bool> done)
+        static void CheckFit(GetMapRegionInfo region, Action<bool> done)
         {
             var target = RmuConfig.UpdateTarget;
             if (target == null)
@@ -235,8 +227,10 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 // Checking a location runs Refresh through the Checked handler.
                 (m_CanInstallOnUnit ? x_UnitRadioButton : x_ComputerRadioButton).IsChecked = true;
             }
-
-            Refresh();
+            else
+            {
+                Refresh();
+            }
         }
 
         /// <summary>
@@ -279,7 +273,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             // Download, preparation, copy to the unit, verification and the computer install, in minutes.
             long sizeKb = region.MapSize + (region.AdditionsFiles == null ? 0 : region.AdditionsFiles.Sum(x => x.Size));
             double minutes = RmuConstants.AveragePrepareTime + RmuConstants.AverageVerificationTime;
-            if (RmuConfig.Bandwidth > 0 && !IsDvdInstall)
+            if (RmuConfig.Bandwidth > 0 && !Utilities.IsDvdInstall)
                 minutes += sizeKb * 8 / RmuConfig.Bandwidth / 60;
             if (isUnit && m_TransferRate > 0)
                 minutes += sizeKb / m_TransferRate / 60;

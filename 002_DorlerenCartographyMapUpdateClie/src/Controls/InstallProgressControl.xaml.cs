@@ -140,7 +140,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             var response = RmuConfig.ActivateServiceResponse;
             var region = RmuConfig.SelectedRegion;
             var location = RmuConfig.InstallLocation;
-            bool isDvd = ConfigureInstallControl.IsDvdInstall;
+            bool isDvd = Utilities.IsDvdInstall;
             string downloadFolder = Path.Combine(Path.GetTempPath(), RmuConstants.CustomDownloadFolder);
             string folder = Path.Combine(downloadFolder, region.PartNumber);
             string msiPath = Path.Combine(downloadFolder, "ComputerInstall.msi");
@@ -243,12 +243,14 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 
                 try
                 {
+                    // A paused download returns false and is run again once resumed: no failed attempt.
                     if (download())
                         break;
                 }
-                catch (DownloadException ex) when (attempt < RmuConstants.MaxDownloadRetries)
+                catch (DownloadException ex)
                 {
-                    // A pause is no failed attempt.
+                    if (attempt >= RmuConstants.MaxDownloadRetries)
+                        throw;
                     attempt++;
                     RmuLogger.Log(ex);
                 }

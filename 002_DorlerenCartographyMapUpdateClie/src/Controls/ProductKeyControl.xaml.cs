@@ -73,8 +73,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 var version = (MapUpdateVersionResponse)a.Result;
                 if (!IsRefused(version.ActionCode) && !String.IsNullOrEmpty(version.EulaCode) && !RmuConfig.EulaTexts.ContainsKey(version.EulaCode))
                 {
-                    try { App.eulaWorker_DoWork(s, new DoWorkEventArgs(version.EulaCode)); }
-                    catch (Exception) { }
+                    try
+                    {
+                        App.eulaWorker_DoWork(s, new DoWorkEventArgs(version.EulaCode));
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             };
             worker.RunWorkerCompleted += worker_RunWorkerCompleted;

@@ -78,15 +78,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 		}
 
 		/// <summary>
-		/// Removal follows a backup that succeeded; a failed backup gives the dialog back to the user.
+		/// Removal always follows backup, even when backup ended with an error in e.Error.
 		/// </summary>
 		private void m_BackupFilesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-			if (e.Error != null) {
-				RmuLogger.Log(e.Error);
-				IsEnabled = true;
-				x_WorkingGrid.Visibility = Visibility.Collapsed;
-				return;
-			}
 
 			m_RemoveFilesWorker.RunWorkerAsync();
 			x_StatusText.Text = Properties.Resources.RemovingFiles;

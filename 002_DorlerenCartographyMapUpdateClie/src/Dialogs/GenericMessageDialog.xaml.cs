@@ -51,9 +51,6 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                 case MessageImage.Warning:
                     imageSource = "../Resources/warning_lg.png";
                     break;
-                case MessageImage.Lifetime:
-                    imageSource = "../Resources/lifetime_lg.png";
-                    break;
             }
 
             if (imageSource == null)

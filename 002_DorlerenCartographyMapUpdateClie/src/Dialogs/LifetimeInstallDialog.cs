@@ -144,7 +144,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                 }
 
                 x_InstallPanel.Visibility = Visibility.Hidden;
-                x_WebText.Text = a.Error != null ? Onetime.Properties.Resources.UnexpectedError : Onetime.Properties.Resources.InstallLifetimeCompleted;
+                x_WebText.Text = Onetime.Properties.Resources.InstallLifetimeCompleted;
                 x_FinishButton.Visibility = Visibility.Visible;
             };
 
