@@ -147,6 +147,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Core
             {
                 error = new DownloadException("Download failed: " + ex.Message, ex);
             }
+            catch (IOException ex)
+            {
+                // The connection dropped during the transfer: a failed download too, with no HTTP answer.
+                error = new DownloadException("Download failed: " + ex.Message, null);
+            }
             catch (Exception ex)
             {
                 error = ex;
