@@ -103,6 +103,7 @@ namespace Dorleren.Tests
             var file = new MemoryStream();
             var w = new BinaryWriter(file);
             w.Write(3u); w.Write((byte)'V'); w.Write(new byte[3]); // a record of another type is skipped
+            w.Write(3u); w.Write((byte)0xC3); w.Write(new byte[3]); // a type byte above 127 is one byte too
             w.Write(10u + 5000); w.Write((byte)'R'); w.Write((ushort)14); w.Write(0); w.Write(5000u); w.Write(data);
             CoreServer.Data("firmware/006-B0123-00/3.60.gcd", file.ToArray());
             CoreServer.Data("firmware/006-B0123-00/license.txt", "Firmware licence");
@@ -110,7 +111,7 @@ namespace Dorleren.Tests
             var install = new List<long>();
             using (var d = new DorlerenModeDevice(dir))
                 d.UpdateSystemSoftware((c, t) => { }, (c, t) => install.Add(c));
-            Assert.Equal(new long[] { 0, 8, 4080, 5000 }, install);
+            Assert.Equal(new long[] { 0, 8, 16, 4080, 5000 }, install);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "regions", "14.bin")).Take(5000));
         }
 

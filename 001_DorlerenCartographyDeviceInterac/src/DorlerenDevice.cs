@@ -235,9 +235,9 @@ namespace Dorleren.Cartography.DeviceInteraction
                 this.LocalFirmwareFile = filePath;
                 
                 // Make sure directory exists.
-                if (!Directory.Exists(Path.GetDirectoryName(filePath)))
+                if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(filePath))))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath)));
                 }
             }
             else

@@ -502,9 +502,8 @@ namespace Dorleren.Cartography.DeviceInteraction
                     m_MaxPacketSize = USB_get_max_sz();
                 }
                 byte[] seekPos;
-                // The declared size stays at m_MaxPacketSize + 4 for every chunk, including the
-                // last, shorter one. The first 4 data bytes carry the byte offset and the chunk
-                // follows.
+                // The declared size is the chunk's size plus 4: the first 4 data bytes carry the
+                // byte offset and the chunk follows.
                 var reqTransfer = new Packet_t(20, 0, 0, 36, 0, m_MaxPacketSize + 4);
                 // The loop runs at least once, so a region size of 0 still sends one empty chunk.
                 // Callers pass only sizes above 0 except firmware records.
@@ -527,6 +526,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                     // chunk 3 (i = 2) starts at 8000. BitConverter gives host byte order, which is
                     // little-endian on x86.
                     seekPos = BitConverter.GetBytes(i * m_MaxPacketSize);
+                    reqTransfer.mDataSize = numBytes + 4;
                     var payload = aBinaryReader.ReadBytes((int)numBytes);
 
                     //copy the seek position into the zero position
@@ -961,7 +961,7 @@ namespace Dorleren.Cartography.DeviceInteraction
                     install(binaryReader.BaseStream.Position, binaryReader.BaseStream.Length);
 
                     recordlen = binaryReader.ReadUInt32();
-                    var recordtype = binaryReader.ReadChar();
+                    var recordtype = (char)binaryReader.ReadByte();
 
                     if (recordtype != 'R')
                     {

@@ -1316,10 +1316,17 @@ namespace Dorleren.Cartography.DeviceInteraction
                     size += f.Length;
                     if (isDelete)
                     {
-                        File.Delete(f.FullName);
-                        if (log != null)
+                        // A file that cannot be deleted does not stop the rest of the pass.
+                        try
                         {
-                            log("Deleted file: " + f.FullName);
+                            File.Delete(f.FullName);
+                            if (log != null)
+                            {
+                                log("Deleted file: " + f.FullName);
+                            }
+                        }
+                        catch
+                        {
                         }
                     }
                 }
