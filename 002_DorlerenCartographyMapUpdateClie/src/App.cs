@@ -503,8 +503,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 
 			MessageBox.Show(Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.UnexpectedError, Dorleren.Cartography.MapUpdate.Client.Onetime.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 		
-			// Called from whatever thread raised the exception, not necessarily the UI thread.
-			Shutdown(-1);			
+			// Called from whatever thread raised the exception, so the shutdown runs on the UI thread.
+			Dispatcher.Invoke(new Action(() => Shutdown(-1)));
 		}
 
 		private void Application_Exit(object sender, ExitEventArgs e)

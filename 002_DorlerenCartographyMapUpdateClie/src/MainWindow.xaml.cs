@@ -126,8 +126,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
             string logoFile = "Resources/logo_titlescreen.png";
             string brand = ConfigurationManager.AppSettings.Get("Branding");
 
-            // brand is null when the "Branding" setting is absent, and then Equals here throws.
-            if (brand.Equals("Dorleren-Briveria"))
+            // A missing "Branding" setting keeps the default logo.
+            if ("Dorleren-Briveria".Equals(brand))
             {
                 logoFile = "Resources/dorleren_briveria.png";
             }
@@ -289,6 +289,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
                         x_TalkingToServerPanel.Visibility = Visibility.Hidden;
                         x_ForwardButton.IsEnabled = true;
                         x_LandingScreenGrid.Visibility = Visibility.Visible;
+                        // A failed lookup (no connection to the server) stays on the landing screen.
+                        if (args.Error != null)
+                        {
+                            RmuLogger.Log(args.Error);
+                            ShowModalDialog(new GenericMessageDialog(Properties.Resources.ConnectionToServerFailed, MessageImage.Warning));
+                            return;
+                        }
                         var response = args.Result as GetDeviceDetailsResponse;
                         // ActionCode 0 closes the app after the warning. Code 5 marks the serial
                         // box red and stays on the landing screen. Any other code accepts the

@@ -18,11 +18,11 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime
 		{
 			if (m_Splash == null)
 			{
-        // Only the value Dorleren-Briveria switches the image; a missing Branding setting makes
-        // Equals throw.
+        // Only the value Dorleren-Briveria switches the image; a missing Branding setting keeps
+        // the default.
         var branding = ConfigurationManager.AppSettings.Get("Branding");
         String imagePath = "Resources/RMU_splash_dorleren.jpg";
-        if (branding.Equals("Dorleren-Briveria"))
+        if ("Dorleren-Briveria".Equals(branding))
           imagePath = "Resources/RMU_splash_briveria.jpg";				
         
 				m_Splash = new SplashScreen(imagePath);

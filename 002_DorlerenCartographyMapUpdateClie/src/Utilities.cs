@@ -657,6 +657,12 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 				RmuLogger.Log("Making second Version call...");
 				try {
 					var response2 = ServiceInteraction.MakeVersionRequest(request);
+					RmuConfig.UpdateInfo.IsLifetime = response2.IsLifetime;
+					RmuConfig.UpdateInfo.IsReinstall = response2.IsReinstall;
+					RmuConfig.UpdateInfo.EulaCode = response2.EulaCode;
+					RmuConfig.UpdateInfo.SpaceRequiredInMb = response2.SpaceRequiredInMb;
+					RmuConfig.UpdateInfo.Version = response2.Version;
+					RmuConfig.UpdateInfo.Year = response2.Year;
 
 					RmuLogger.Log(response2);
 					return response2;
@@ -886,7 +892,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime {
 
 			var lineText = new List<Inline>();
 
-			if(startHyperlink > 0 && endHyperlink > 0) {
+			if(startHyperlink >= 0 && endHyperlink > 0) {
 				for(var x = 0; x < urls.Length; x++) {
 					lineText.Add(new Run(line.Substring(startIndex, startHyperlink - startIndex)));
 					var hyperlink = new Hyperlink(new Bold(new Run(line.Substring(startHyperlink + 3,

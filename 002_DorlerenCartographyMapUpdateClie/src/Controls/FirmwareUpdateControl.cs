@@ -23,7 +23,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
     public partial class FirmwareUpdateControl : IScreenControl
     {
         /// <summary>
-        /// Set only when the worker completes without a won't-fit error; together with
+        /// Set only when the worker completes without an error; together with
         /// m_HasDeviceBeenReconnected it gates CanMoveForward.
         /// </summary>
         bool m_IsUpdateFinished;
@@ -166,6 +166,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             // the update nor advances the screen.
             if (!(RmuConfig.UpdateTarget is DorlerenModeDevice))
             {
+                // Removed first, so a rerun after freeing space does not subscribe twice.
+                DeviceManager.DevicesChanged -= DeviceManager_DevicesChanged;
                 DeviceManager.DevicesChanged += DeviceManager_DevicesChanged;
             }
 
@@ -186,16 +188,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             }
             catch (Exception ex)
             {
-                // Other errors are swallowed, so the worker still completes normally with
-                // m_Aborted set.
                 m_Aborted = true;
 
                 RmuLogger.Log("ERROR UPDATING FIRMWARE");
                 RmuLogger.Log(ex);
-                // Rethrown so that RunWorkerCompleted receives it in e.Error and can offer to free
-                // space.
-                if (ex is FirmwareWontFitException)
-                    throw;
+                // Rethrown so that RunWorkerCompleted receives it in e.Error: it offers to free
+                // space after a won't-fit error and reports any other error as a failed update.
+                throw;
             }
 
             //workaround for 2.95 device trying to gain full control on mtp
@@ -307,6 +306,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
             if (e.Error != null)
             {
                 RmuLogger.Log(e.Error);
+                // A failed update is not marked finished; the user reconnects and starts again.
+                App.MainWindow.ShowModal(new GenericMessageDialog(Properties.Resources.FirmwareUpdateFailure, MessageImage.Warning));
+                return;
             }
 
             RmuLogger.Log("Firmware update complete");
@@ -428,9 +430,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
                 m_FirmwareUpdateWorker.ReportProgress(0, true);
                 m_RecentInstallRates.Clear();
                 m_IsResetList = false;
+                // Install rates are measured from the first install callback, not from the download.
+                m_InstallTime = DateTime.MinValue;
             }
-            // m_InstallTime is not reset here, so install rates are measured from when the
-            // download began.
             var progress = Convert.ToInt32((bytesSent * 100) / total);
 
             if (m_InstallTime == DateTime.MinValue)

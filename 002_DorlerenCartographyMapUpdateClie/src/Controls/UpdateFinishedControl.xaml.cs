@@ -12,14 +12,16 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 	/// </summary>
 	public partial class UpdateFinishedControl : UserControl, IScreenControl
 	{
+		private System.Threading.Tasks.Task m_LmuSaveTask;
+
 		public UpdateFinishedControl()
 		{
 			this.InitializeComponent();
 
 			string image = "../Resources/logo_sm_complete.png";
 			string branding = System.Configuration.ConfigurationManager.AppSettings.Get("Branding");
-			// Throws if the Branding setting is missing, since Get returns null.
-			if (branding.Equals("Dorleren-Briveria"))
+			// A missing Branding setting keeps the default logo.
+			if ("Dorleren-Briveria".Equals(branding))
 			{
 				image = "../Resources/dorleren_briveria.png";
 			}
@@ -45,6 +47,9 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 			// so the screen only exits.
 			if (this.x_InstallRadioButton.IsChecked.Value)
 			{
+				// The install dialog saves LifetimeConfig, so the background save is waited for first;
+				// WaitAny does not rethrow a failed save, which leaves LifetimeConfig unset.
+				System.Threading.Tasks.Task.WaitAny(m_LmuSaveTask);
 				// ShowModalDialog is awaited before shutdown, so the application closes after the
 				// setup dialog returns.
 				App.MainWindow.ShowModalDialog(new LifetimeInstallDialog(true));
@@ -63,9 +68,8 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Controls
 			App.MainWindow.x_AdvancedOptionsButton.Visibility = Visibility.Hidden;
 			if (RmuConfig.UpdateInfo.IsLifetime && Utilities.IsLifetimeNeeded())
 			{
-				// Runs off the UI thread, so LifetimeConfig may still be unset when NextClicked
-				// opens the install dialog; the panel is shown without waiting for it.
-				System.Threading.Tasks.Task.Factory.StartNew(() => { RmuConfig.LifetimeConfig = Utilities.SaveDeviceForLmu(); });
+				// Runs off the UI thread; NextClicked waits for it before opening the install dialog.
+				m_LmuSaveTask = System.Threading.Tasks.Task.Factory.StartNew(() => { RmuConfig.LifetimeConfig = Utilities.SaveDeviceForLmu(); });
 				this.x_InstallLifetimePanel.Visibility = Visibility.Visible;
 				// Preselecting install fires x_RadioButton_Checked, which relabels the forward
 				// button as Continue.

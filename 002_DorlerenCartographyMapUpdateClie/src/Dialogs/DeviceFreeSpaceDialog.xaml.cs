@@ -71,6 +71,12 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 		}
 
 		private void m_RemoveFilesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			// A failed removal frees no space: the dialog closes with IsSpaceFreed false.
+			if (e.Error != null) {
+				RmuLogger.Log(e.Error);
+				App.MainWindow.HideModal();
+				return;
+			}
 			RmuLogger.Log("Media file bytes deleted: " + m_FreedSpace);
 			m_IsSpaceFreed = true;
 			App.MainWindow.HideModal();
@@ -78,9 +84,15 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs {
 		}
 
 		/// <summary>
-		/// Removal always follows backup, even when backup ended with an error in e.Error.
+		/// Removal follows a backup that succeeded. After a failed backup nothing is removed and the
+		/// dialog closes with IsSpaceFreed false.
 		/// </summary>
 		private void m_BackupFilesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+			if (e.Error != null) {
+				RmuLogger.Log(e.Error);
+				App.MainWindow.HideModal();
+				return;
+			}
 
 			m_RemoveFilesWorker.RunWorkerAsync();
 			x_StatusText.Text = Properties.Resources.RemovingFiles;

@@ -24,7 +24,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
         List<string> m_MsiMessages = new List<string>();
         string m_LocalFile;
 
-        string m_DownloadUrl = @"http://updates.example/lmu/LifetimeUpdaterInstaller.zip";
+        string m_DownloadUrl = @"https://updates.example/lmu/LifetimeUpdaterInstaller.zip";
 
         enum InstallParts { Lifetime, Communicator };
 
@@ -75,6 +75,22 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
 
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
+
+            // A failed or cancelled download is neither unzipped nor installed.
+            if (e.Error != null || e.Cancelled)
+            {
+                RmuLogger.Log("Lifetime Updater download failed or was cancelled");
+                if (e.Error != null)
+                {
+                    RmuLogger.Log(e.Error);
+                }
+                x_InstallPanel.Visibility = Visibility.Hidden;
+                x_WebText.Text = Onetime.Properties.Resources.InstallLifetimeFailed;
+                x_FinishButton.Visibility = Visibility.Visible;
+                return;
+            }
+
             //Move the progress bar
             x_StatusMessage.Text = Onetime.Properties.Resources.InstallingLifetime;
             x_ProgressBar.Value = 0;
@@ -137,14 +153,13 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Dialogs
                     RmuLogger.Log("Error running MSI: " + comp.MsiPath);
                     RmuLogger.Log(a.Error);
                 }
-
-                if (RmuConfig.LifetimeConfig != null)
+                else if (RmuConfig.LifetimeConfig != null)
                 {
                     RmuConfig.LifetimeConfig.Save(RmuConfig.LmuFilePath);
                 }
 
                 x_InstallPanel.Visibility = Visibility.Hidden;
-                x_WebText.Text = Onetime.Properties.Resources.InstallLifetimeCompleted;
+                x_WebText.Text = a.Error != null ? Onetime.Properties.Resources.InstallLifetimeFailed : Onetime.Properties.Resources.InstallLifetimeCompleted;
                 x_FinishButton.Visibility = Visibility.Visible;
             };
 

@@ -74,6 +74,7 @@ namespace Dorleren.Cartography.MapUpdate.Client.Onetime.Properties
 		public static string Install { get { return ResourceManager.GetString("Install", Culture); } }
 		public static string InstallingOnComputer { get { return ResourceManager.GetString("InstallingOnComputer", Culture); } }
 		public static string InstallLifetimeCompleted { get { return ResourceManager.GetString("InstallLifetimeCompleted", Culture); } }
+		public static string InstallLifetimeFailed { get { return ResourceManager.GetString("InstallLifetimeFailed", Culture); } }
 		public static string InstallLifetimeFinish { get { return ResourceManager.GetString("InstallLifetimeFinish", Culture); } }
 		public static string InstallOnComputer { get { return ResourceManager.GetString("InstallOnComputer", Culture); } }
 		public static string InstallOnComputerAndUnit { get { return ResourceManager.GetString("InstallOnComputerAndUnit", Culture); } }
